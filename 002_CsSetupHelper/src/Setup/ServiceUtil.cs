@@ -1,0 +1,131 @@
+using System;
+using System.ServiceProcess;
+using System.Security.Principal;
+using System.Management;
+
+namespace Talrelor.Deployment.SetupHelper
+{
+    internal class ServiceUtil
+    {
+        /// <summary>
+        /// bring a service up to running state
+        /// </summary>
+        /// <param name="svcName"></param>
+        public static void StartService(string svcName)
+        {
+            String svcNameLocal = svcName;
+            try
+            {
+            foreach (ServiceController sc in ServiceController.GetServices())
+            {
+                if ((sc.ServiceName.ToUpper() == svcNameLocal.ToUpper()) && (sc.Status != ServiceControllerStatus.Running))
+                {
+                    sc.Start();
+                        sc.WaitForStatus(ServiceControllerStatus.Running);
+                }
+            }
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static bool StopService(string svcName)
+        {
+            bool stopped = false;
+            try
+            {
+                ServiceController sc = new ServiceController(svcName);
+                if (sc.Status == ServiceControllerStatus.Running)
+                {
+                    sc.Stop();
+                }
+
+                TimeSpan tm = new TimeSpan(0, 0, 5);
+                sc.WaitForStatus(ServiceControllerStatus.Stopped, tm);
+                if (sc.Status == ServiceControllerStatus.Stopped)
+                {
+                    stopped = true;
+                }
+
+                if (sc.Status != ServiceControllerStatus.Stopped)
+                {
+                    String zProcessPath = "NET";
+                    String zArgument = String.Format("STOP \"{0}\"", (svcName ?? string.Empty).Replace("\"", string.Empty));
+                    ProcessUtil.CreateProcessEx(zProcessPath, zArgument, true);
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteToErrorLog(ex.Message);
+            }
+
+            return stopped;
+        }
+      
+        public static void DeleteService(string svcName)
+        {
+            try
+            {
+                string escapedName = (svcName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
+                using (ManagementObjectSearcher query = new ManagementObjectSearcher(String.Format("SELECT * FROM Win32_Service WHERE Name = '{0}'", escapedName)))
+                    foreach (ManagementObject d in query.Get())
+                        d.Delete();
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public static bool FindService(string svcName)
+        {
+            bool ret = false;
+            String svcNameLocal = svcName;
+            try
+            {
+                foreach (ServiceController sc in ServiceController.GetServices())
+                {
+                    if ((sc.ServiceName.ToUpper() == svcNameLocal.ToUpper()))
+                    {
+                        ret = true; // Found it
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return ret;
+        }
+    
+        public static void EnableDisableService(string svcName, bool enable = true)
+        {
+            try
+            {
+                if (!enable)
+                {
+                    StopService(svcName);
+                }
+
+                string quotedName = (svcName ?? string.Empty).Replace("\"", string.Empty);
+                String zProcessPath = "SC";
+                String zArgument = String.Format("CONFIG \"{0}\" start= auto", quotedName); 
+                if (!enable)
+                {
+                    zArgument = String.Format("CONFIG \"{0}\" start= disabled", quotedName); 
+                }
+
+                ProcessUtil.CreateProcessEx(zProcessPath, zArgument, true);
+
+                if (enable)
+                {
+                    StartService(svcName);
+                }
+            }
+            catch (Exception privException)
+            {
+                Logger.WriteToErrorLog(privException.Message);
+            }
+        }
+    }
+}
