@@ -237,7 +237,7 @@ namespace AcquityModuleConfig
                     string systemRoot = argString.Substring(3);
                     systemRoot = moduleHandler.TrimQuotes(systemRoot);
                     moduleHandler.doLoader = true;
-                    moduleHandler.setFile(systemRoot, @"Bin\AutoLoader.xml");
+                    moduleHandler.setFile(systemRoot, @"Bin/AutoLoader.xml");
                 }
                 else if (argString.StartsWith("-tc"))
                 {
@@ -248,7 +248,7 @@ namespace AcquityModuleConfig
                     FileAttributes attributes = File.GetAttributes(systemRoot);
                     if ((attributes & FileAttributes.Directory) == FileAttributes.Directory)
                     {
-                        moduleHandler.setFile(systemRoot, @"Bin\AcquityComponents.xml");
+                        moduleHandler.setFile(systemRoot, @"Bin/AcquityComponents.xml");
                     }
                     else
                     {
@@ -275,7 +275,7 @@ namespace AcquityModuleConfig
                     FileAttributes attributes = File.GetAttributes(systemRoot);
                     if ((attributes & FileAttributes.Directory) == FileAttributes.Directory)
                     { 
-                        moduleHandler.setFile(systemRoot, @"Bin\AcquityComponents.xml");
+                        moduleHandler.setFile(systemRoot, @"Bin/AcquityComponents.xml");
                     }
                     else
                     {

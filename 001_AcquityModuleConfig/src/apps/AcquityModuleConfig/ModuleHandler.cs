@@ -18,7 +18,7 @@ namespace AcquityModuleConfig
         public bool doPolicy;
 
         public string ComponentFile;
-        private string partialInstrumentPath = @"HTML\";
+        private string partialInstrumentPath = @"HTML/";
         private string InstrumentPath;
         public string MicrosoftMachinePolicyFile = null;
         public string TalrelorMachinePolicyFragment = null;
@@ -67,8 +67,8 @@ namespace AcquityModuleConfig
 
         public void setFile(string systemRoot, string partialComponentsFile)
         {
-            ComponentFile = systemRoot + "\\" + partialComponentsFile;
-            InstrumentPath = systemRoot + "\\" + partialInstrumentPath;
+            ComponentFile = systemRoot + "/" + partialComponentsFile;
+            InstrumentPath = systemRoot + "/" + partialInstrumentPath;
         }
 
         public void InsertVersion( string versionString )
@@ -308,7 +308,7 @@ namespace AcquityModuleConfig
 
             if ((modData.Length) > 2)
             {
-                modFile = InstrumentPath + modData.Substring(2);
+                modFile = InstrumentPath + modInfo.Substring(2);
             }
             else
             {
