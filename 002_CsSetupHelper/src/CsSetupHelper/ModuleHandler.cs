@@ -13,7 +13,7 @@ namespace Talrelor.Deployment.SetupHelper
         /// <summary>
         /// partial instrument path.
         /// </summary>
-        private const string PartialInstrumentPath = @"HTML\";
+        private const string PartialInstrumentPath = @"HTML/";
 
         /// <summary>
         /// toggle if debug output enabled.
@@ -129,8 +129,8 @@ namespace Talrelor.Deployment.SetupHelper
         /// <param name="partialComponentsFile">The components file.</param>
         public void SetFile(string systemRoot, string partialComponentsFile)
         {
-            this.ComponentFile = String.Format(@"{0}\{1}", systemRoot, partialComponentsFile);
-            this.InstrumentPath = String.Format(@"{0}\{1}", systemRoot, ModuleHandler.PartialInstrumentPath);
+            this.ComponentFile = String.Format(@"{0}/{1}", systemRoot, partialComponentsFile);
+            this.InstrumentPath = String.Format(@"{0}/{1}", systemRoot, ModuleHandler.PartialInstrumentPath);
         }
 
         /// <summary>
@@ -414,7 +414,7 @@ namespace Talrelor.Deployment.SetupHelper
 
             if (insType.Length > 2)
             {
-                customFormsVersionFile = this.InstrumentPath + insType.Substring(2);
+                customFormsVersionFile = this.InstrumentPath + modInfo.Substring(2);
             }
             else
             {

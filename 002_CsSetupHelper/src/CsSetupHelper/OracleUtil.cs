@@ -93,7 +93,7 @@ namespace Talrelor.Deployment.SetupHelper
             if (Directory.Exists(oracleHome))
             {
                 // locate the setup program in the Oracle home
-                string setupPath = Path.Combine(oracleHome, "oui\\bin\\setup.exe");
+                string setupPath = Path.Combine(oracleHome, "oui/bin/setup.exe");
 
                 // run it when it exists
                 if (File.Exists(setupPath))
@@ -129,7 +129,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 // run the deinstall of the Oracle home
                 ProcessUtil.LaunchOracleInstallerAndWait(
-                    Path.Combine(oraHomePath, "oui\\bin\\setup.exe"),
+                    Path.Combine(oraHomePath, "oui/bin/setup.exe"),
                     removeOraArgs,
                     true);
             }
@@ -195,7 +195,7 @@ namespace Talrelor.Deployment.SetupHelper
         public static void RemoveOCI(string oracleHome)
         {
             bool bMove = false;
-            string ociFile = Path.Combine(oracleHome, "Bin\\oci.dll");
+            string ociFile = Path.Combine(oracleHome, "Bin/oci.dll");
             string ociNewFile = Path.Combine(Environment.GetEnvironmentVariable("TMP"), "oci.dld");
 
             // Delete file if it exists already
@@ -208,7 +208,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                 if (System.IO.File.Exists(ociFile))
                 {
-                    string ociFileTemp = Path.Combine(oracleHome, "Bin\\oci.dlv");
+                    string ociFileTemp = Path.Combine(oracleHome, "Bin/oci.dlv");
 
                     System.IO.File.Move(ociFile, ociFileTemp);
                     System.IO.File.Move(ociFileTemp, ociNewFile);

@@ -5,7 +5,7 @@ using System.Xml.XPath;
 
 namespace AcquityModuleConfig
 {
-    class XmlFileUpdater
+    public class XmlFileUpdater
     {
         #region Data members
 

@@ -240,7 +240,7 @@ namespace Talrelor.Deployment.SetupHelper
                     riaInstallDir = string.Format(@"""{0}""", riaInstallDir);   // add double quotes
                 }
 
-                string wcorPath = Path.Combine(Directory.GetParent(riaInstallDir).FullName, @"Utilities\TalrelorCorFlags\TalrelorCorFlags.exe");
+                string wcorPath = Path.Combine(Directory.GetParent(riaInstallDir).FullName, @"Utilities/TalrelorCorFlags/TalrelorCorFlags.exe");
 
                 Type objWCORAssm = Assembly.LoadFile(wcorPath).GetType("TalrelorCorFlags.WCorFlags");
                 MethodInfo callMethod = objWCORAssm.GetMethod("FindAssemblies", BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(string) }, null);
@@ -406,13 +406,13 @@ namespace Talrelor.Deployment.SetupHelper
                     
                     installedICSDir = Utilities.ICSInstalledDir;
                     
-                    appStoreConsoleVersion = new Version( FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin\AcquityConsole.exe")).ProductVersion);
+                    appStoreConsoleVersion = new Version( FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
 
                                         
                     //Check whether update is required.
                     if ((appStoreConsoleVersion.Major == latestUtilVersion.Major && appStoreConsoleVersion.Minor != latestUtilVersion.Minor) || appStoreConsoleVersion.Major != latestUtilVersion.Major)
                     {
-                        srcDir = string.Format(@"IcsAppStore\{0}.{1}", latestUtilVersion.Major, latestUtilVersion.Minor);
+                        srcDir = string.Format(@"IcsAppStore/{0}.{1}", latestUtilVersion.Major, latestUtilVersion.Minor);
                         srcDir = Path.Combine(Environment.GetEnvironmentVariable("windir"), srcDir);
                         destDir = Path.Combine(installedICSDir, "Bin");
                         File.Copy(Path.Combine(srcDir, "AcquityConsole.exe"), Path.Combine(destDir, "AcquityConsole.exe"), true);
@@ -443,14 +443,14 @@ namespace Talrelor.Deployment.SetupHelper
                     string console;
                     
                     installedICSDir = Utilities.ICSInstalledDir;
-                    console = Path.Combine(installedICSDir, @"Bin\AcquityConsole.exe");
+                    console = Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe");
 
                     appStoreConsoleVersion = new Version(FileVersionInfo.GetVersionInfo(console).ProductVersion);
 
                     //Check whether update is required.
                     if ((appStoreConsoleVersion.Major == latestUtilVersion.Major && appStoreConsoleVersion.Minor != latestUtilVersion.Minor) || appStoreConsoleVersion.Major != latestUtilVersion.Major)
                     {
-                        Logger.WriteToAllLogs(string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Console_Version"), console));
+                        Logger.WriteToAllLogs(string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Console_Version"), console, latestUtilVersion));
                     }
                 }
                 catch (Exception)
@@ -478,7 +478,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                     installedICSDir = Utilities.ICSInstalledDir;
 
-                    appStoreConsoleVersion = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin\AcquityConsole.exe")).ProductVersion);
+                    appStoreConsoleVersion = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
 
 
                     //Check whether update is required.
@@ -518,9 +518,9 @@ namespace Talrelor.Deployment.SetupHelper
                 string dir;
 
                 installedICSDir = Utilities.ICSInstalledDir;
-                instVer = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin\AcquityConsole.exe")).ProductVersion);
+                instVer = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
 
-                dirPath = Path.Combine(Environment.GetEnvironmentVariable("windir"), @"ICSAppStore\1.50");
+                dirPath = Path.Combine(Environment.GetEnvironmentVariable("windir"), @"ICSAppStore/1.50");
                 appVer = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(dirPath, "AcquityConsole.exe")).ProductVersion);
                 dir = dirPath;
 
@@ -819,7 +819,7 @@ namespace Talrelor.Deployment.SetupHelper
                     //Localization version of app files
                     foreach (string locale in locales)
                     {
-                        FileUtil.AddRemoveChecksumEntry("Common", "Infra", Path.Combine(Utilities.ICSInstalledDir, @"Bin\" + locale), "console.cks", true);
+                        FileUtil.AddRemoveChecksumEntry("Common", "Infra", Path.Combine(Utilities.ICSInstalledDir, @"Bin/" + locale), "console.cks", true);
                     }
                     FileUtil.AddRemoveChecksumEntry("Common", "Infra", Path.Combine(Utilities.ICSInstalledDir, @"HTML"), "dir.cks", true);
                 }
@@ -849,13 +849,13 @@ namespace Talrelor.Deployment.SetupHelper
                     if (Utilities.IsICSInstalled(productCode) == true)
                     {
                         string productChecksum = string.Format("{0}.cks", product.ToLower());
-                        string htmlFolder = Path.Combine(Utilities.ICSInstalledDir, string.Format(@"HTML\{0}", product));
+                        string htmlFolder = Path.Combine(Utilities.ICSInstalledDir, string.Format(@"HTML/{0}", product));
 
                         //Bin folder
                         FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Bin"), productChecksum, true);
                         foreach (string locale in locales)
                         {
-                            FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Bin\" + locale), productChecksum, true);
+                            FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Bin/" + locale), productChecksum, true);
                         }
 
                         //HTML folder
@@ -869,8 +869,8 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             //Web Service Bin folder
                             FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services"), productChecksum, true);
-                            FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services\Bin"), productChecksum, true);
-                            FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services\Device Application"), productChecksum, true);
+                            FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services/Bin"), productChecksum, true);
+                            FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services/Device Application"), productChecksum, true);
                         }
                     }
                     else
@@ -886,16 +886,16 @@ namespace Talrelor.Deployment.SetupHelper
                     string productChecksum = string.Format("{0}.cks", product.ToLower());
 
                     FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Bin"), productChecksum, true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"HTML\ACQ-LCC"), productChecksum, true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"HTML/ACQ-LCC"), productChecksum, true);
                     FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services"), productChecksum, true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services\Bin"), productChecksum, true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services\Device Application"), productChecksum, true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services/Bin"), productChecksum, true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", product, Path.Combine(Utilities.ICSInstalledDir, @"Web Services/Device Application"), productChecksum, true);
                 }
 
                 if (Utilities.IsICSInstalled("{D36AA303-0727-4408-8568-39C84A720D28}") == true)
                 {
                     FileUtil.AddRemoveChecksumEntry("Instrument", "WPrep", Path.Combine(Utilities.ICSInstalledDir, @"Bin"), "wprep.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "WPrep", Path.Combine(Utilities.ICSInstalledDir, @"HTML\WPrep"), "wprep.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "WPrep", Path.Combine(Utilities.ICSInstalledDir, @"HTML/WPrep"), "wprep.cks", true);
                 }
                 else
                 {
@@ -916,15 +916,15 @@ namespace Talrelor.Deployment.SetupHelper
                     string ciDriver = Path.Combine(Utilities.ICSInstalledDir, "Connections INSIGHT");
 
                     FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin\en-US"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin\ja"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin\ko"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin\zh-CHS"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin/en-US"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin/ja"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin/ko"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Bin/zh-CHS"), "acq-ci.cks", true);
                     FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Driver"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help\en"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help\ja"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help\ko"), "acq-ci.cks", true);
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help\zh-CHS"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help/en"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help/ja"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help/ko"), "acq-ci.cks", true);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "ACQ-CI", Path.Combine(ciDriver, @"Help/zh-CHS"), "acq-ci.cks", true);
                 }
                 else
                 {
@@ -972,7 +972,7 @@ namespace Talrelor.Deployment.SetupHelper
 
             // for en-US
 
-            cks = Path.Combine(binDir, @"en-US\acq.cks");
+            cks = Path.Combine(binDir, @"en-US/acq.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);
@@ -980,7 +980,7 @@ namespace Talrelor.Deployment.SetupHelper
                 Utilities.DeleteFile(cks);
 
             // for Console.exe
-            cks = Path.Combine(binDir, @"en-US\console.cks");
+            cks = Path.Combine(binDir, @"en-US/console.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);
@@ -991,7 +991,7 @@ namespace Talrelor.Deployment.SetupHelper
 
             // for ja
 
-            cks = Path.Combine(binDir, @"ja\acq.cks");
+            cks = Path.Combine(binDir, @"ja/acq.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);
@@ -999,7 +999,7 @@ namespace Talrelor.Deployment.SetupHelper
                 Utilities.DeleteFile(cks);
 
             // for Console.exe
-            cks = Path.Combine(binDir, @"ja\console.cks");
+            cks = Path.Combine(binDir, @"ja/console.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);
@@ -1011,7 +1011,7 @@ namespace Talrelor.Deployment.SetupHelper
 
             // for ko
 
-            cks = Path.Combine(binDir, @"ko\acq.cks");
+            cks = Path.Combine(binDir, @"ko/acq.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);
@@ -1019,7 +1019,7 @@ namespace Talrelor.Deployment.SetupHelper
                 Utilities.DeleteFile(cks);
 
             // for Console.exe
-            cks = Path.Combine(binDir, @"ko\console.cks");
+            cks = Path.Combine(binDir, @"ko/console.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);
@@ -1030,7 +1030,7 @@ namespace Talrelor.Deployment.SetupHelper
 
             // for zh-CHS
 
-            cks = Path.Combine(binDir, @"zh-CHS\acq.cks");
+            cks = Path.Combine(binDir, @"zh-CHS/acq.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);
@@ -1038,7 +1038,7 @@ namespace Talrelor.Deployment.SetupHelper
                 Utilities.DeleteFile(cks);
 
             // for Console.exe
-            cks = Path.Combine(binDir, @"zh-CHS\console.cks");
+            cks = Path.Combine(binDir, @"zh-CHS/console.cks");
             fileExts = @"ACQUITYConsole*.* AcquityPlotViewer*.* ACQUITYServer*.dll";
             if (add == true)
                 ReCreateChecksum(cks, fileExts);

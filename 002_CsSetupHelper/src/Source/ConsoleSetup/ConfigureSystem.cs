@@ -78,7 +78,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 /* Update Acquity Component XML */
                 LogHandler.Log("Start: Updated AcquityComponents.xml.", true);
-                string filename = string.Format("{0}\\Bin\\AcquityComponents.xml", Utilities.ICSInstallDir);
+                string filename = string.Format("{0}/Bin/AcquityComponents.xml", Utilities.ICSInstallDir);
                 potableDesignerSetup.UpdateComponentVersionEx(filename);
                 LogHandler.Log("End: Updated AcquityComponents.xml.", true);
 
@@ -91,7 +91,7 @@ namespace Talrelor.Deployment.SetupHelper
             LogHandler.Log("End: Updated AcquityComponents.xml from HTML.", true);
 
             if (File.Exists(Path.Combine(Utilities.ICSInstallDir, 
-                string.Format("Bin\\{0}", Constants.TalrelorConsoleClientExe))))
+                string.Format("Bin/{0}", Constants.TalrelorConsoleClientExe))))
             {
                 LogHandler.Log("Start: Update ConsoleComponents.xml.", true);
                 Utilities.SetConsoleComponentsRefCount();
@@ -163,7 +163,7 @@ namespace Talrelor.Deployment.SetupHelper
                     if (Utilities.IsICSInstalled("{EC93AFCD-DDF4-482A-AB55-380363DDD488}"))
                     {
                         string connectionsDir = Path.Combine(Utilities.ICSInstallDir,
-                            "Connections INSIGHT\\Bin");
+                            "Connections INSIGHT/Bin");
                         if (Directory.Exists(connectionsDir))
                         {
                             Utilities.SetFolderOwnership(WellKnownSidType.BuiltinAdministratorsSid,
@@ -232,7 +232,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 /* COM Register for Acquity module */
                 LogHandler.Log("Start: Register ScriptHelper", true);
-                string dllfilename = Path.Combine(Utilities.ICSInstallDir, "Bin\\ScriptHelper.dll");
+                string dllfilename = Path.Combine(Utilities.ICSInstallDir, "Bin/ScriptHelper.dll");
                 string registerServerProgram = @"regsvr32";
                 string registerServerArguments = string.Format("/s \"{0}\"", dllfilename);
                 if (File.Exists(dllfilename))
@@ -282,7 +282,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 /* COM Register for Console */
                 LogHandler.Log("Start: Register InstrIDL", true);
-                string dllfilename = Path.Combine(Utilities.ICSInstallDir, "Bin\\InstrIDL.dll");
+                string dllfilename = Path.Combine(Utilities.ICSInstallDir, "Bin/InstrIDL.dll");
                 string registerServerProgram = @"regsvr32";
                 string registerServerArguments = string.Format("/s \"{0}\"", dllfilename);
                 if (File.Exists(dllfilename))
@@ -330,7 +330,7 @@ namespace Talrelor.Deployment.SetupHelper
             /* Register for nanoBSM */
             if (isAnyICSInstalled && Utilities.IsMassLynx())
             {
-                string dllfilename = Path.Combine(Utilities.ICSInstallDir, "Bin\\nAcquityBSMInstr.dll");
+                string dllfilename = Path.Combine(Utilities.ICSInstallDir, "Bin/nAcquityBSMInstr.dll");
                 if (File.Exists(dllfilename))
                 {
                     /* COM Register for Acquity module */
@@ -392,7 +392,7 @@ namespace Talrelor.Deployment.SetupHelper
                     LogHandler.Log("Start: update checksum files", true);
 
 
-                    string chksFile = Path.Combine(Utilities.ICSInstallDir, @"Bin\cmn.cks");
+                    string chksFile = Path.Combine(Utilities.ICSInstallDir, @"Bin/cmn.cks");
                     string searchPattern = "InstrIDL*.*";
                     potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
                     string folderName = Path.Combine(Utilities.ICSInstallDir, "Bin");
@@ -424,7 +424,7 @@ namespace Talrelor.Deployment.SetupHelper
                     string chksFile = Path.Combine(fileName, "cmn.cks");
                     Utilities.UpdateChecksumShellEx(fileName, chksFile, false);
 
-                    chksFile = Path.Combine(Utilities.ICSInstallDir, "HTML\\dir.cks");
+                    chksFile = Path.Combine(Utilities.ICSInstallDir, "HTML/dir.cks");
                     string searchPattern = "*.*";
                     potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
 
@@ -438,7 +438,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 LogHandler.Log("Start: update checksum files for non-empower", true);
 
-                string chksFile = Path.Combine(Utilities.ICSInstallDir, @"Bin\cmn.cks");
+                string chksFile = Path.Combine(Utilities.ICSInstallDir, @"Bin/cmn.cks");
                 string searchPattern = "InstrIDL*.*";
                 potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
                 potableDesignerSetup.AddChecksumEntry("Common", "Infra",
@@ -465,7 +465,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 if (Utilities.IsEmpower)
                 {
-                    string dllFile = Path.Combine(Utilities.ICSInstallDir, @"bin\en\acq.cks");
+                    string dllFile = Path.Combine(Utilities.ICSInstallDir, @"bin/en/acq.cks");
                     string shellBatFile = Path.Combine(
                         Directory.GetParent(Utilities.EmpowerBinDir).FullName,
                        Constants.FileChecksumshellbat);
@@ -475,7 +475,7 @@ namespace Talrelor.Deployment.SetupHelper
                         !File.Exists(dllFile))
                     {
                         /* Update the acq.cks file */
-                        Utilities.UpdateChecksumShellEx(Path.Combine(Utilities.ICSInstallDir, @"bin\en"), dllFile, false);
+                        Utilities.UpdateChecksumShellEx(Path.Combine(Utilities.ICSInstallDir, @"bin/en"), dllFile, false);
                     }
                 }
             }
@@ -495,7 +495,7 @@ namespace Talrelor.Deployment.SetupHelper
                         string searchPattern = "*.*";
                         string chksFile = "";
                         chksFile = Path.Combine(Utilities.ICSInstalledDir,
-                            "Mass Spec\\MassLynx\\VxWorks\\acq-md.cks");
+                            "Mass Spec/MassLynx/VxWorks/acq-md.cks");
                         potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
                     }
                 }
@@ -514,34 +514,34 @@ namespace Talrelor.Deployment.SetupHelper
                         string searchPattern = "A7890*.*";
 
                         if (!File.Exists(Path.Combine(Utilities.ICSInstalledDir,
-                            @"Bin\en\a7890.cks")))
+                            @"Bin/en/a7890.cks")))
                         {
                             /* Re create cks */
-                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\en\dir.cks");
+                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/en/dir.cks");
                             potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
                         }
 
                         if (!File.Exists(Path.Combine(Utilities.ICSInstalledDir,
-                            @"Bin\ja\a7890.cks")))
+                            @"Bin/ja/a7890.cks")))
                         {
                             /* Re create cks */
-                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\ja\dir.cks");
+                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ja/dir.cks");
                             potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
                         }
 
                         if (!File.Exists(Path.Combine(Utilities.ICSInstalledDir,
-                            @"Bin\ko\a7890.cks")))
+                            @"Bin/ko/a7890.cks")))
                         {
                             /* Re create cks */
-                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\ko\dir.cks");
+                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ko/dir.cks");
                             potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
                         }
 
                         if (!File.Exists(Path.Combine(Utilities.ICSInstalledDir,
-                            @"Bin\zh-CHS\a7890.cks")))
+                            @"Bin/zh-CHS/a7890.cks")))
                         {
                             /* Re create cks */
-                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\zh-CHS\dir.cks");
+                            string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/zh-CHS/dir.cks");
                             potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
                         }
                     }
@@ -553,8 +553,8 @@ namespace Talrelor.Deployment.SetupHelper
 
                     try
                     {
-                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\en\dir.cks");
-                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin\en");
+                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/en/dir.cks");
+                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin/en");
                         if (File.Exists(chksFile))
                         {
                             Utilities.UpdateChecksumShellEx(folderName, chksFile, false);
@@ -568,8 +568,8 @@ namespace Talrelor.Deployment.SetupHelper
 
                     try
                     {
-                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\ja\dir.cks");
-                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin\ja");
+                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ja/dir.cks");
+                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ja");
                         if (File.Exists(chksFile))
                         {
                             Utilities.UpdateChecksumShellEx(folderName, chksFile, false);
@@ -583,8 +583,8 @@ namespace Talrelor.Deployment.SetupHelper
 
                     try
                     {
-                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\ko\dir.cks");
-                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin\ko");
+                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ko/dir.cks");
+                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ko");
                         if (File.Exists(chksFile))
                         {
                             Utilities.UpdateChecksumShellEx(folderName, chksFile, false);
@@ -598,8 +598,8 @@ namespace Talrelor.Deployment.SetupHelper
 
                     try
                     {
-                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin\zh-CHS\dir.cks");
-                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin\zh-CHS");
+                        chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/zh-CHS/dir.cks");
+                        folderName = Path.Combine(Utilities.ICSInstalledDir, @"Bin/zh-CHS");
                         if (File.Exists(chksFile))
                         {
                             Utilities.UpdateChecksumShellEx(folderName, chksFile, false);
@@ -623,7 +623,7 @@ namespace Talrelor.Deployment.SetupHelper
                 try
                 {
                     string chksFile = Path.Combine(
-                       Directory.GetParent(Utilities.EmpowerBinDir).FullName, "Help\\dir.cks");
+                       Directory.GetParent(Utilities.EmpowerBinDir).FullName, "Help/dir.cks");
                     if (!File.Exists(chksFile))
                     {
                         /* Will generate one only if not generated previously */
@@ -801,7 +801,7 @@ namespace Talrelor.Deployment.SetupHelper
                 try
                 {
                     FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(
-                        Utilities.EmpowerBinDir + @"\Empower.exe");
+                        Utilities.EmpowerBinDir + @"/Empower.exe");
                     string version = fileVersionInfo.FileMajorPart + "."
                         + fileVersionInfo.FileMinorPart + "."
                         + fileVersionInfo.FileBuildPart + "."

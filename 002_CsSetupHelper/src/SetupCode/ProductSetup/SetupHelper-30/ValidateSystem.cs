@@ -36,7 +36,7 @@ namespace Talrelor.Deployment.SetupHelper
             FileUtil.ValidateInstrumentConfigVersion(talrelorComponentMap);
             FileUtil.ValidateComponentVersionEx(talrelorComponentMap);
 
-            string wcSrvExePath = Path.Combine(Utilities.ICSInstallDir, string.Format(@"Bin\{0}", Constants.TalrelorConsoleClientExe));
+            string wcSrvExePath = Path.Combine(Utilities.ICSInstallDir, string.Format(@"Bin/{0}", Constants.TalrelorConsoleClientExe));
             
             // Validate the console components only when the console client is installed
             if (File.Exists(wcSrvExePath))
@@ -117,7 +117,7 @@ namespace Talrelor.Deployment.SetupHelper
                 }
             }
 
-            string logsDirPath = Path.Combine(Utilities.ICSInstallDir, @"Connections INSIGHT\Bin");
+            string logsDirPath = Path.Combine(Utilities.ICSInstallDir, @"Connections INSIGHT/Bin");
             if (Directory.Exists(logsDirPath))
             {
                 bool isLogsDirValid = Utilities.ValidateDirectoryPermission(
@@ -161,7 +161,7 @@ namespace Talrelor.Deployment.SetupHelper
                     if (Utilities.IsAnyICSInstalled() || Utilities.IsMassLynx())
                     {
                         string iclIdlName = Path.Combine(Utilities.ICSInstalledDir, "InstrIDL.dll");
-                        string iclIdlName2 = Path.Combine(Utilities.ICSInstalledDir, @"Bin\InstrIDL.dll");
+                        string iclIdlName2 = Path.Combine(Utilities.ICSInstalledDir, @"Bin/InstrIDL.dll");
 
                         if (File.Exists(iclIdlName) || File.Exists(iclIdlName2))
                         {

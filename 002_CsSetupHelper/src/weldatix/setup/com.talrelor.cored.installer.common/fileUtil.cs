@@ -271,7 +271,7 @@ namespace Talrelor.Deployment.SetupHelper
         public static bool UpdateConsoleComponentVersion(Hashtable updatedList, string componentsXml)
         {
             string machineConfig = string.Empty;
-            string filePath = string.Format("{0}\\Bin\\{1}", Utilities.ICSInstallDir, componentsXml);
+            string filePath = string.Format("{0}/Bin/{1}", Utilities.ICSInstallDir, componentsXml);
 
             try
             {
@@ -818,7 +818,7 @@ namespace Talrelor.Deployment.SetupHelper
             try
             {
                 Hashtable assemblies = assemblyList;
-                machineConfig = Path.Combine(Utilities.GetDotNetInstallPath("4"), @"Config\machine.config");
+                machineConfig = Path.Combine(Utilities.GetDotNetInstallPath("4"), @"Config/machine.config");
 
                 if (File.Exists(machineConfig))
                 {
@@ -945,21 +945,21 @@ namespace Talrelor.Deployment.SetupHelper
 
                                 if (newVersion.CompareTo(prevVersion) != 0)
                                 {
-                                    string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Assembly_Redirection"), assembly);
+                                    string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Assembly_Redirection"), assembly, newVersion, prevVersion);
                                     Logger.WriteToAllLogs(logMessage);
                                     Logger.WriteToErrorLog(logMessage);
                                 }
                             }
                             else
                             {
-                                string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly);
+                                string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly, assemblyPath);
                                 Logger.WriteToAllLogs(logMessage);
                                 Logger.WriteToErrorLog(logMessage);
                             }
 				        }
                         else
 				        {
-                            string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly);
+                            string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly, assemblyPath);
                             Logger.WriteToAllLogs(logMessage);
                             Logger.WriteToErrorLog(logMessage);
                         }
@@ -976,7 +976,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool ValidateInstrumentConfigVersion(Hashtable assemblyList)
         {
-            string filePath = string.Format("{0}\\Bin\\AcquityComponents.xml", Utilities.ICSInstallDir);
+            string filePath = string.Format("{0}/Bin/AcquityComponents.xml", Utilities.ICSInstallDir);
             IDictionary<object, object> productsHashTable = Utilities.GetInstalledProducts();
 
             try
@@ -1115,7 +1115,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool ValidateInstrumentConfigVersionEx(Hashtable assemblyList, string componentsXml)
         {
-            string filePath = string.Format("{0}\\Bin\\{1}", Utilities.ICSInstallDir, componentsXml);
+            string filePath = string.Format("{0}/Bin/{1}", Utilities.ICSInstallDir, componentsXml);
             IDictionary<object, object> productsHashTable = Utilities.GetInstalledOEMProducts();
 
             try
@@ -1238,7 +1238,7 @@ namespace Talrelor.Deployment.SetupHelper
         */
         public static IDictionary<object, object> GetModules()
         {
-            string filePath = string.Format("{0}\\Bin\\AcquityComponents.xml", Utilities.ICSInstallDir);
+            string filePath = string.Format("{0}/Bin/AcquityComponents.xml", Utilities.ICSInstallDir);
             IDictionary<object, object> moduleLibNames = new Dictionary<object, object>();
 
             try
@@ -1368,7 +1368,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 ModuleHandler handler = new ModuleHandler();			
 
-                handler.SetFile(Utilities.ICSInstalledDir, @"Bin\AcquityComponents.xml");
+                handler.SetFile(Utilities.ICSInstalledDir, @"Bin/AcquityComponents.xml");
 
                 IDictionary<object, object> dictHTML = GetModulesHTML();
                 IDictionary<object, object> dictInstrument = GetModules();
@@ -1385,7 +1385,7 @@ namespace Talrelor.Deployment.SetupHelper
                     object lib;
                     if (dictHTML.TryGetValue(val, out lib))
                     {
-                        string addonLib = string.Format("-i{0}\\{0}.xml", lib);
+                        string addonLib = string.Format("-i{0}/{0}.xml", lib);
                         handler.EditModule(addonLib, string.Empty);
                     }
                 }
@@ -1398,7 +1398,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool ValidateComponentVersionEx(Hashtable assemblyList)
         {
-            string filePath = string.Format("{0}\\Bin\\AcquityComponents.xml", Utilities.ICSInstallDir);
+            string filePath = string.Format("{0}/Bin/AcquityComponents.xml", Utilities.ICSInstallDir);
 
             try
             {
@@ -1478,7 +1478,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool ValidateConsoleComponentVersion(Hashtable assemblyList, string componentsXml)
         {
-            string filePath = string.Format("{0}\\Bin\\{1}", Utilities.ICSInstallDir, componentsXml);
+            string filePath = string.Format("{0}/Bin/{1}", Utilities.ICSInstallDir, componentsXml);
 
             try
             {
@@ -1538,7 +1538,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool ValidateComponentVersionEx(Hashtable assemblyList, string componentsXml)
         {
-            string filePath = string.Format("{0}\\Bin\\{1}", Utilities.ICSInstallDir, componentsXml);
+            string filePath = string.Format("{0}/Bin/{1}", Utilities.ICSInstallDir, componentsXml);
 
             try
             {
@@ -1733,23 +1733,23 @@ namespace Talrelor.Deployment.SetupHelper
 
                     if (!string.IsNullOrEmpty(nameSpace))
                     {
-                        string libName = string.Format("-i{0}\\{0}.xml", nameSpace);
-                        handler.SetFile(Utilities.ICSInstalledDir, @"Bin\AcquityComponents.xml");
+                        string libName = string.Format("-i{0}/{0}.xml", nameSpace);
+                        handler.SetFile(Utilities.ICSInstalledDir, @"Bin/AcquityComponents.xml");
 
                         // WinLog+ check for "wprep"
                         if (nameSpace.ToUpper() == "WPREP")
                         {
-                            libName = string.Format("-i{0}\\{1}.xml", nameSpace, "WPC");
+                            libName = string.Format("-i{0}/{1}.xml", nameSpace, "WPC");
                         }
                         handler.EditModule(libName, string.Empty);
 
-                        handler.SetFile(Utilities.ICSInstalledDir, @"Bin\AutoLoader.xml");
+                        handler.SetFile(Utilities.ICSInstalledDir, @"Bin/AutoLoader.xml");
                         handler.DoLoader = true;
                         handler.EditModule(libName, string.Empty);
                         handler.DoLoader = false;
                         handler.DoCustomForms = false;
 
-                        handler.SetFile(Utilities.ICSInstalledDir, @"Bin\AcquityComponents.xml");
+                        handler.SetFile(Utilities.ICSInstalledDir, @"Bin/AcquityComponents.xml");
 
                         // this is required for all AMID & QuaMEx products.  
                         // All Acquity products have the module in the AcquityComponents.XML file
@@ -1759,7 +1759,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             case "ACQ-BSM":
 
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-BOTTLES");
                                 handler.EditModule(libName, string.Empty);
                                 break;
@@ -1767,22 +1767,22 @@ namespace Talrelor.Deployment.SetupHelper
 
                                 handler.DoLoader = false;
                                 handler.DoCustomForms = true;
-                                libName = @"-i{0}\{0}.xml";
+                                libName = @"-i{0}/{0}.xml";
                                 libName = string.Format(libName, nameSpace);
                                 handler.EditModule(libName, string.Empty);
 
                                 handler.DoLoader = false;
                                 handler.DoCustomForms = false;
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-BOTTLES");
                                 handler.EditModule(libName, string.Empty);
                                 break;
                             case "ACQ-SM":
 
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-COLUMN");
                                 handler.EditModule(libName, string.Empty);
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-SAMPLEORGANIZER");
                                 handler.EditModule(libName, string.Empty);
                                 break;
@@ -1790,66 +1790,66 @@ namespace Talrelor.Deployment.SetupHelper
 
                                 handler.DoLoader = false;
                                 handler.DoCustomForms = true;
-                                libName = @"-i{0}\{0}.xml";
+                                libName = @"-i{0}/{0}.xml";
                                 libName = string.Format(libName, nameSpace);
                                 handler.EditModule(libName, string.Empty);
 
                                 handler.DoLoader = false;
                                 handler.DoCustomForms = false;
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-COLUMN");
                                 handler.EditModule(libName, string.Empty);
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-SAMPLEORGANIZER");
                                 handler.EditModule(libName, string.Empty);
                                 break;
                             case "ACQ-ccBSM":
 
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-CCBOTTLES");
                                 handler.EditModule(libName, string.Empty);
                                 break;
                             case "ACQ-ELSD":
 
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "W2420");
                                 handler.EditModule(libName, string.Empty);
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "W2424");
                                 handler.EditModule(libName, string.Empty);
                                 break;
                             case "ACQ-HDX":
 
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-SAMPLEORGANIZER");
                                 handler.EditModule(libName, string.Empty);
 
                                 // This is special case for EH module we need to pass on the column calibration app xml file to load the HDX Sequence Designer.
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-COLUMN");
                                 handler.EditModule(libName, string.Empty);
                                 break;
 
                             case "ACQ-QSM":
 
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-BOTTLES");
                                 handler.EditModule(libName, string.Empty);
                                 break;
                             case "ACQ-FTN":
 
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-COLUMNFTN");
                                 handler.EditModule(libName, string.Empty);
-                                libName = @"-i{0}\{1}.xml";
+                                libName = @"-i{0}/{1}.xml";
                                 libName = string.Format(libName, nameSpace, "ACQ-SAMPLEORGANIZERFTN");
                                 handler.EditModule(libName, string.Empty);
                                 break;
                             case "ACQ-PSM":
 
-                                updater.XmlDocumentPath = Path.Combine(Utilities.ICSInstalledDir, @"Bin\AcquityComponents.xml");
+                                updater.XmlDocumentPath = Path.Combine(Utilities.ICSInstalledDir, @"Bin/AcquityComponents.xml");
                                 updater.Mode = AcquityModuleConfig.XmlFileUpdater.UpdateMode.Add;
-                                updater.XmlFragmentPath = Path.Combine(Utilities.ICSInstalledDir, @"HTML\ACQ-PSM\PATROL.xml");
+                                updater.XmlFragmentPath = Path.Combine(Utilities.ICSInstalledDir, @"HTML/ACQ-PSM/PATROL.xml");
                                 updater.XPath = "/AcquityComponents/CommonForms";
 
                                 if (updater.Ready())
@@ -1869,7 +1869,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static ArrayList GetUnusedModules(Hashtable assemblyList, out ArrayList incorrectList)
         {
-            string filePath = string.Format("{0}\\Bin\\AcquityComponents.xml", Utilities.ICSInstallDir);
+            string filePath = string.Format("{0}/Bin/AcquityComponents.xml", Utilities.ICSInstallDir);
             ArrayList unusedModules = new ArrayList();
             ArrayList incorrectModules = new ArrayList();
 
@@ -1933,7 +1933,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static void RemoveModule(string module)
         {
-            string filePath = string.Format("{0}\\Bin\\AcquityComponents.xml", Utilities.ICSInstallDir);
+            string filePath = string.Format("{0}/Bin/AcquityComponents.xml", Utilities.ICSInstallDir);
 
             try
             {
