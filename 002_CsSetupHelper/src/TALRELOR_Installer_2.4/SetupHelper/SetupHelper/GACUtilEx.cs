@@ -228,7 +228,7 @@ namespace Talrelor.Deployment.SetupHelper
             String[] anotherFolders = Directory.GetDirectories(gacPath);
             foreach (String anotherFolder in anotherFolders)
             {
-                if (anotherFolder.Contains(TALRELOR_UTILITY))
+                if (anotherFolder.Contains(TALRELOR_UTILITY) || Path.GetFileName(anotherFolder).StartsWith("GAC"))
                 {
                     SearchGACRecursively(anotherFolder);
                 }
