@@ -89,7 +89,16 @@ namespace SetupTools.Tests
         /// </summary>
         public void Gac(string name, string version, string culture = null)
         {
-            string folder = Path.Combine(WinDir, "Assembly/GAC_MSIL", name, version + "_" + culture + "_6c13fd0b3604de03");
+            WriteAssembly(Path.Combine(WinDir, "Assembly/GAC_MSIL", name, version + "_" + culture + "_6c13fd0b3604de03", name + ".dll"), version, culture);
+        }
+
+        /// <summary>
+        /// Writes an empty assembly of the version (and culture), with a version resource.
+        /// </summary>
+        public static void WriteAssembly(string path, string version, string culture = null)
+        {
+            string folder = Path.GetDirectoryName(path);
+            string name = Path.GetFileNameWithoutExtension(path);
             Directory.CreateDirectory(folder);
             AssemblyName assemblyName = new AssemblyName(name);
             assemblyName.Version = new Version(version);
@@ -99,16 +108,18 @@ namespace SetupTools.Tests
             }
 
             AssemblyBuilder builder = AppDomain.CurrentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Save, folder);
-            builder.DefineDynamicModule(name, name + ".dll");
-            builder.Save(name + ".dll");
+            builder.SetCustomAttribute(new CustomAttributeBuilder(typeof(AssemblyInformationalVersionAttribute).GetConstructor(new[] { typeof(string) }), new object[] { version }));
+            builder.DefineVersionInfoResource();
+            builder.DefineDynamicModule(name, Path.GetFileName(path));
+            builder.Save(Path.GetFileName(path));
         }
 
         /// <summary>
         /// Writes an HKLM value into the host's registry, as Mono keeps it (a values.xml a key).
         /// </summary>
-        public void SetValue(string key, string name, object value)
+        public void SetValue(string key, string name, object value, string hive = "LocalMachine")
         {
-            string file = ValuesFile(key);
+            string file = ValuesFile(key, hive);
             XmlDocument values = new XmlDocument();
             if (File.Exists(file))
             {
@@ -131,9 +142,9 @@ namespace SetupTools.Tests
         /// <summary>
         /// Reads an HKLM value of the host's registry; null when absent.
         /// </summary>
-        public string GetValue(string key, string name)
+        public string GetValue(string key, string name, string hive = "LocalMachine")
         {
-            string file = ValuesFile(key);
+            string file = ValuesFile(key, hive);
             if (!File.Exists(file))
             {
                 return null;
@@ -194,7 +205,30 @@ namespace SetupTools.Tests
         /// </summary>
         public int RunCompanion(params string[] args)
         {
-            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Talrelor.Deployment.SetupHelper.exe") + "\" " + string.Join(" ", args));
+            string output;
+            return Run("Talrelor.Deployment.SetupHelper.exe", args, out output);
+        }
+
+        /// <summary>
+        /// Runs a custom action of Setup through the SetupHost example, as the installer calls it.
+        /// </summary>
+        public string RunSetup(string method, params string[] args)
+        {
+            string output;
+            string[] arguments = new string[args.Length + 1];
+            arguments[0] = method;
+            for (int i = 0; i < args.Length; i++)
+            {
+                arguments[i + 1] = "\"" + args[i] + "\"";
+            }
+
+            Assert.Equal(0, Run("SetupHost.exe", arguments, out output));
+            return output.Trim();
+        }
+
+        private int Run(string program, string[] args, out string output)
+        {
+            ProcessStartInfo startInfo = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, program) + "\" " + string.Join(" ", args));
             startInfo.UseShellExecute = false;
             startInfo.RedirectStandardOutput = true;
             foreach (KeyValuePair<string, string> variable in Environment)
@@ -204,7 +238,7 @@ namespace SetupTools.Tests
 
             using (Process process = Process.Start(startInfo))
             {
-                process.StandardOutput.ReadToEnd();
+                output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return process.ExitCode;
             }
@@ -238,9 +272,9 @@ namespace SetupTools.Tests
             return redirect == null ? null : redirect.Value;
         }
 
-        private string ValuesFile(string key)
+        private string ValuesFile(string key, string hive)
         {
-            return Path.Combine(Environment["MONO_REGISTRY_PATH"], "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
+            return Path.Combine(Environment["MONO_REGISTRY_PATH"], hive, key.ToLowerInvariant().Replace('\\', '/'), "values.xml");
         }
     }
 }
