@@ -31,6 +31,9 @@ namespace SetupTools.Tests
         [Fact]
         public void GacVersionsAreTheLatestInstalled()
         {
+            // 1.30 is written between 1.20 and 1.9, which compares higher only as text.
+            host.Gac("Talrelor.ACQUITY.Utilities", "1.9.0.0");
+
             Assert.Equal("1.30.0.0", host.RunSetup("GetLatestUtilityVersion"));
             Assert.Equal("1.30.2.0", host.RunSetup("GetLatestVersionEx", "Talrelor.ACQUITY.CommonForms.dll"));
         }
@@ -44,6 +47,10 @@ namespace SetupTools.Tests
             Assert.Equal("True", host.RunSetup("UpdateICSRunTimePolicy"));
             Assert.Equal("1.30.0.0", WindowsHost.RedirectOf(host.Load(host.MachineConfig), "Talrelor.ACQUITY.Utilities"));
             Assert.Null(WindowsHost.RedirectOf(host.Load(host.MachineConfig), "Talrelor.ACQUITY.AutoMethodTransition"));
+
+            host.Gac("AxInterop.InstrumentEditorControlEDITMGRLib", "1.0.0.0");
+            host.RunSetup("UpdateICSRunTimePolicy");
+            Assert.Equal("1.0.0.0", WindowsHost.RedirectOf(host.Load(host.MachineConfig), "AxInterop.InstrumentEditorControlEDITMGRLib"));
 
             host.RunSetup("UpdateICSRunTimePolicyEx");
             Assert.Equal("0.0.0.0", WindowsHost.RedirectOf(host.Load(host.MachineConfig), "Talrelor.ACQUITY.AutoMethodTransition"));

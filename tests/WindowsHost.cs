@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Reflection.Emit;
+using System.Security.Cryptography;
 using System.Xml;
 using Xunit;
 
@@ -21,6 +22,11 @@ namespace SetupTools.Tests
         public const string BsmProductCode = "{C40F7A47-19C6-4005-AA94-037E7BFC0F95}";
         public const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         public const string InstrumentsKey = @"SOFTWARE\Wow6432Node\Talrelor\Instruments";
+
+        /// <summary>
+        /// The key that strong-names the written assemblies, as GAC assemblies are.
+        /// </summary>
+        private static readonly StrongNameKeyPair KeyPair = new StrongNameKeyPair(new RSACryptoServiceProvider(1024).ExportCspBlob(true));
 
         public WindowsHost()
         {
@@ -44,7 +50,7 @@ namespace SetupTools.Tests
             }
 
             WinDir = Environment["WinDir"];
-            Ics = Path.Combine(Root, "ics");
+            Ics = Path.Combine(Root, "Program Files/Talrelor Instruments");
         }
 
         public string Root { get; private set; }
@@ -93,7 +99,7 @@ namespace SetupTools.Tests
         }
 
         /// <summary>
-        /// Writes an empty assembly of the version (and culture), with a version resource.
+        /// Writes an empty strong-named assembly of the version (and culture), with a version resource.
         /// </summary>
         public static void WriteAssembly(string path, string version, string culture = null)
         {
@@ -102,6 +108,7 @@ namespace SetupTools.Tests
             Directory.CreateDirectory(folder);
             AssemblyName assemblyName = new AssemblyName(name);
             assemblyName.Version = new Version(version);
+            assemblyName.KeyPair = KeyPair;
             if (culture != null)
             {
                 assemblyName.CultureInfo = new CultureInfo(culture);
@@ -164,7 +171,7 @@ namespace SetupTools.Tests
         }
 
         /// <summary>
-        /// Lays out an ICS installation: ACQ-BSM installed, ACQ-TUV only in HTML, GAC versions 1.30.
+        /// Lays out an ICS installation under Program Files: ACQ-BSM installed, ACQ-TUV only in HTML, GAC versions 1.30.
         /// </summary>
         public void InstallIcs()
         {

@@ -61,8 +61,8 @@ namespace Talrelor.Deployment.SetupHelper
             assemblyList.Add("Talrelor.ACQUITY.GraphicalGradientTableControl");
             assemblyList.Add("Talrelor.ACQUITY.Printing");
             assemblyList.Add("Talrelor.ACQUITY.AMTUtilities");
-            assemblyList.Add("AxInterop.InstrumentEditorControlEDITMGRLib.dll");
-            assemblyList.Add("Interop.InstrumentEditorControlEDITMGRLib.dll");
+            assemblyList.Add("AxInterop.InstrumentEditorControlEDITMGRLib");
+            assemblyList.Add("Interop.InstrumentEditorControlEDITMGRLib");
 
             string dwFrameworkInstallRootMachine = string.Empty;
             string dwFrameworkInstallRootUser = string.Empty;
@@ -240,7 +240,7 @@ namespace Talrelor.Deployment.SetupHelper
                     riaInstallDir = string.Format(@"""{0}""", riaInstallDir);   // add double quotes
                 }
 
-                string wcorPath = Path.Combine(Directory.GetParent(riaInstallDir).FullName, @"Utilities/TalrelorCorFlags/TalrelorCorFlags.exe");
+                string wcorPath = Path.Combine(Directory.GetParent(riaInstallDir.Trim('"')).FullName, @"Utilities/TalrelorCorFlags/TalrelorCorFlags.exe");
 
                 Type objWCORAssm = Assembly.LoadFile(wcorPath).GetType("TalrelorCorFlags.WCorFlags");
                 MethodInfo callMethod = objWCORAssm.GetMethod("FindAssemblies", BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(string) }, null);
@@ -259,7 +259,7 @@ namespace Talrelor.Deployment.SetupHelper
                     const string c_suidc2 = @"nunit*.dll og901as.dll RWUXThemeS.dll ScriptHelper.dll *Profile.exe sfl202as.dll ";
                     const string c_suids2 = @"ACQUITYConsole.exe ACQUITYLog*.* AcquityPlot*.* ACQUITYServer.exe start*.exe *ControlEditMgr.ocx ";
                     const string c_suids2_pl= @"atl*.* mfc*.* msv*.* ";
-                    ReCreateChecksum(Path.Combine(riaInstallDir, "acq.cks"), c_suidc2 + c_suids2 + c_suids2_pl);
+                    ReCreateChecksum(Path.Combine(riaInstallDir.Trim('"'), "acq.cks"), c_suidc2 + c_suids2 + c_suids2_pl);
                 }
             }
             catch (Exception)
