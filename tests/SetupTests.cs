@@ -44,13 +44,11 @@ namespace SetupTools.Tests
             Assert.Equal("True", host.RunSetup("UpdateComponentVersionEx", Ics("Bin/AcquityComponents.xml")));
             Assert.Equal("1.30.2.0", host.Load(Ics("Bin/AcquityComponents.xml")).SelectSingleNode("//CommonForms/Forms/Version").InnerText);
 
+            host.Gac("AxInterop.InstrumentEditorControlEDITMGRLib", "1.0.0.0");
             Assert.Equal("True", host.RunSetup("UpdateICSRunTimePolicy"));
             Assert.Equal("1.30.0.0", WindowsHost.RedirectOf(host.Load(host.MachineConfig), "Talrelor.ACQUITY.Utilities"));
-            Assert.Null(WindowsHost.RedirectOf(host.Load(host.MachineConfig), "Talrelor.ACQUITY.AutoMethodTransition"));
-
-            host.Gac("AxInterop.InstrumentEditorControlEDITMGRLib", "1.0.0.0");
-            host.RunSetup("UpdateICSRunTimePolicy");
             Assert.Equal("1.0.0.0", WindowsHost.RedirectOf(host.Load(host.MachineConfig), "AxInterop.InstrumentEditorControlEDITMGRLib"));
+            Assert.Null(WindowsHost.RedirectOf(host.Load(host.MachineConfig), "Talrelor.ACQUITY.AutoMethodTransition"));
 
             host.RunSetup("UpdateICSRunTimePolicyEx");
             Assert.Equal("0.0.0.0", WindowsHost.RedirectOf(host.Load(host.MachineConfig), "Talrelor.ACQUITY.AutoMethodTransition"));
