@@ -71,7 +71,7 @@ namespace SetupTools.Tests
         }
 
         [Fact]
-        public void InsertWithTlReplacesTheAutoLoaderInstrumentAndAddsItsLoader()
+        public void InsertWithTlReplacesTheAutoLoaderInstrumentAndAddsItsLoaderAndRemoveTakesBothOut()
         {
             Assert.Equal(0, Run("-iACQ-BSM/ACQ-BSM.xml", "-tl" + root));
 
@@ -79,6 +79,11 @@ namespace SetupTools.Tests
             Assert.Equal("new", loader.SelectSingleNode("/AutoLoader/Instruments/BSM/@type").Value);
             Assert.Equal(1, loader.SelectNodes("/AutoLoader/Instruments/BSM").Count);
             Assert.NotNull(loader.SelectSingleNode("/AutoLoader/Loaders/BSMLoader"));
+
+            Assert.Equal(0, Run("-rACQ-BSM/ACQ-BSM.xml", "-tl" + root));
+            loader = Load("Bin/AutoLoader.xml");
+            Assert.Null(loader.SelectSingleNode("/AutoLoader/Instruments/BSM"));
+            Assert.Null(loader.SelectSingleNode("/AutoLoader/Loaders/BSMLoader"));
         }
 
         [Fact]
@@ -139,16 +144,19 @@ namespace SetupTools.Tests
         }
 
         [Fact]
-        public void GenericFragmentUpdateAddsAndRemovesAnAutoLoaderFragment()
+        public void GenericFragmentUpdateAddsAndRemovesAnAutoLoaderFragmentAndSkipsAMissingOne()
         {
             string fragment = Path.Combine(root, "filtered.xml");
             File.WriteAllText(fragment, "<AutoLoader><FilteredTypes><Type>X</Type></FilteredTypes></AutoLoader>");
             string autoLoader = Path.Combine(root, "Bin/AutoLoader.xml");
 
-            Run("-XMLDoc:" + autoLoader, "-AddXMLFragment:" + fragment, "-ForAutoLoader");
+            Assert.Equal(0, Run("-XMLDoc:" + autoLoader, "-AddXMLFragment:" + fragment, "-ForAutoLoader"));
             Assert.Equal("X", Load("Bin/AutoLoader.xml").SelectSingleNode("/AutoLoader/FilteredTypes/Type").InnerText);
 
-            Run("-XMLDoc:" + autoLoader, "-RemoveXMLFragment:FilteredTypes");
+            Assert.Equal(0, Run("-XMLDoc:" + autoLoader, "-RemoveXMLFragment:FilteredTypes"));
+            Assert.Null(Load("Bin/AutoLoader.xml").SelectSingleNode("/AutoLoader/FilteredTypes"));
+
+            Assert.Equal(0, Run("-XMLDoc:" + autoLoader, "-AddXMLFragment:" + Path.Combine(root, "none.xml"), "-ForAutoLoader"));
             Assert.Null(Load("Bin/AutoLoader.xml").SelectSingleNode("/AutoLoader/FilteredTypes"));
         }
 

@@ -117,6 +117,7 @@ namespace AcquityModuleConfig
                 catch (Exception)
                 {
                     //couldn't load the fragment, so this is a non-critical failure
+                    return;
                 }
 
 
@@ -245,8 +246,7 @@ namespace AcquityModuleConfig
                     systemRoot = moduleHandler.TrimQuotes(systemRoot);
                     moduleHandler.doCustomForms = true;
                     
-                    FileAttributes attributes = File.GetAttributes(systemRoot);
-                    if ((attributes & FileAttributes.Directory) == FileAttributes.Directory)
+                    if (Directory.Exists(systemRoot))
                     {
                         moduleHandler.setFile(systemRoot, @"Bin/AcquityComponents.xml");
                     }
@@ -272,8 +272,7 @@ namespace AcquityModuleConfig
                 {
                     string systemRoot = argString.Substring(2);
                     systemRoot = moduleHandler.TrimQuotes(systemRoot);
-                    FileAttributes attributes = File.GetAttributes(systemRoot);
-                    if ((attributes & FileAttributes.Directory) == FileAttributes.Directory)
+                    if (Directory.Exists(systemRoot))
                     { 
                         moduleHandler.setFile(systemRoot, @"Bin/AcquityComponents.xml");
                     }
@@ -339,7 +338,7 @@ namespace AcquityModuleConfig
 
                 if (argString.StartsWith("-vi"))
                 {
-                    versionString = argString.TrimStart(new char[] { '-', 'v', 'i' });
+                    versionString = argString.Substring(3);
                     versionString = moduleHandler.TrimQuotes(versionString);
                 }
                 else if (argString.StartsWith("-vr"))
@@ -391,7 +390,7 @@ namespace AcquityModuleConfig
                 }
             }
 
-            if ((rr == 0) && !moduleHandler.doPolicy && !bQuiet && versionString == null && !removeVersion)
+            if ((rr == 0) && !moduleHandler.doPolicy && !updater.Ready() && !bQuiet && versionString == null && !removeVersion)
             {
                 // Usage shown when no command was processed
                 Console.WriteLine("AcquityModuleConfig [-d] [-f<xml>|-i<xml>|-r<xml>] [-m<type>] [-t<path>|-tl<path>|-tc<path>] [-vi(version)|-vr] [-pi<xml>|-pr<xml> -n<policyfilepath>]");
@@ -436,7 +435,7 @@ namespace AcquityModuleConfig
                 cReturn = 1;
             }
 
-            if (moduleHandler.doPolicy || (cReturn != 0))
+            if (moduleHandler.doPolicy || updater.Ready() || (cReturn != 0))
             {
                 exitVal = cReturn;
             }

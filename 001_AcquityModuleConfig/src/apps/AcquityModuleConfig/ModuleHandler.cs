@@ -212,7 +212,7 @@ namespace AcquityModuleConfig
                             if (replace)
                             {
                                 XmlNode oldMFrag = mPBinding.ParentNode;
-                                assemblyBindingNode.RemoveChild(oldMFrag);
+                                oldMFrag.ParentNode.RemoveChild(oldMFrag);
                                 XmlNode wNode = wBRNode.ParentNode;
                                 assemblyBindingNode.AppendChild(microsoftPolicyDoc.ImportNode(wNode, true));
                             }
@@ -469,8 +469,8 @@ namespace AcquityModuleConfig
                     XmlNode instrumentNode = instrumentsNode.SelectSingleNode(instrumentName);
                     // Changed from (instrumentNode == null || instrumentNode.Name != instrumentName)
                     // to take care of a case where Synapt2q in file is missing and a Synapt2Q instrument
-                    // is present.
-                    if (instrumentNode == null || instrumentNode.Name == instrumentName)
+                    // is present; a remove request goes on to the removal below.
+                    if (instrumentNode == null || (insertModule && instrumentNode.Name == instrumentName))
                     {
                         if (insertModule == true)
                         {
