@@ -133,12 +133,13 @@ namespace SetupTools.Tests
 
             Assert.Equal(size, bytes.Length);
             Assert.Equal(header.ToString(), read.ToString());
+            Assert.True(header.Equals(read));
             Assert.Equal(2, read.PersonalityID);
             Assert.Throws<Exception>(() => read.Load(new byte[FlashHeader.FLASHHEADER_MIN_SIZE - 1]));
         }
 
         [Fact]
-        public void ModulesConfigInsertsEachInstalledProductIntoComponentsAndAutoLoader()
+        public void ModulesConfigInsertsEachInstalledProductIntoComponentsAndAutoLoaderAndALoaderRemoveTakesItOut()
         {
             SetHtmlDirectory();
             Uninstall(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{A}", "Talrelor Corporation", "ACQ-BSM", "ACQUITY BSM");
@@ -157,6 +158,14 @@ namespace SetupTools.Tests
             var autoLoader = Host.Load(Path.Combine(Host.Ics, "Bin/AutoLoader.xml"));
             Assert.NotNull(autoLoader.SelectSingleNode("/AutoLoader/Instruments/ACQ-BSM"));
             Assert.NotNull(autoLoader.SelectSingleNode("/AutoLoader/Loaders/ACQ-BSMLoader"));
+
+            ModuleHandler handler = new ModuleHandler();
+            handler.SetFile(Host.Ics, "Bin/AutoLoader.xml");
+            handler.DoLoader = true;
+            Assert.Equal(0, handler.EditModule("-rACQ-BSM/ACQ-BSM.xml", string.Empty));
+            autoLoader = Host.Load(Path.Combine(Host.Ics, "Bin/AutoLoader.xml"));
+            Assert.Null(autoLoader.SelectSingleNode("/AutoLoader/Instruments/ACQ-BSM"));
+            Assert.Null(autoLoader.SelectSingleNode("/AutoLoader/Loaders/ACQ-BSMLoader"));
         }
 
         private static WindowsHost CreateHost()

@@ -156,14 +156,14 @@ namespace SetupTools.Tests
             host.RunSetup("ConfigWindowsFirewallException", "true");
             host.RunSetup("RemoveObsoleteConnectionsInsight");
             host.RunSetup("RegDbSetMultiStringValue", @"SOFTWARE\Talrelor\Names", "List", "a;b");
-            host.RunSetup("RegDbSetMultiStringValue", @"SOFTWARE\Talrelor\Names", "List", "b c");
+            host.RunSetup("RegDbSetMultiStringValue", @"SOFTWARE\Talrelor\Names", "List", "b c.dll");
             host.RunSetup("FixICSSetupRegistryKeys");
             host.RunSetup("FixICSCOMRegistryKeys");
             host.RunSetup("DeleteAllUsersMSSettings");
 
             Assert.Contains(":*:Enabled:ACQUITYServer", host.GetValue(FirewallList, Ics("Bin/ACQUITYServer.exe")));
             Assert.False(Directory.Exists(Ics("Connections INSIGHT")));
-            Assert.Equal("abc", host.GetValue(@"SOFTWARE\Talrelor\Names", "List").Replace("\n", string.Empty).Replace("\r", string.Empty));
+            Assert.Equal("abc.dll", host.GetValue(@"SOFTWARE\Talrelor\Names", "List").Replace("\n", string.Empty).Replace("\r", string.Empty));
             Assert.Equal("30", host.GetValue(WindowsHost.UninstallKey + WindowsHost.BsmProductCode, "VersionMinor"));
             Assert.Equal("Talrelor.ACQUITY.LogWriter, Version=1.40.0.0, Culture=neutral, PublicKeyToken=6C13FD0B3604DE03", host.GetValue(Clsid, "Assembly", "ClassesRoot"));
             Assert.Null(host.GetValue(@"S-1-5-21\Software\Velrevel\Kestrel\4.0", "MS_PARA", "Users"));

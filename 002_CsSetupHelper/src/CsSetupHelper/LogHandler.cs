@@ -36,7 +36,7 @@ namespace Talrelor.Deployment.SetupHelper
         /// <param name="timeStamp">if set to <c>true</c> [time stamp].</param>
         public static void Log(string message, bool timeStamp)
         {
-            string myDateTimeFormat = "MM/dd/yyyy hh:mm:ss";
+            string myDateTimeFormat = "MM/dd/yyyy hh:mm:ss tt";
             string logFile = System.IO.Path.Combine(
                 System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("WinDir"), "Temp"),
                 FILE_ICS_COMPANION_LOG);

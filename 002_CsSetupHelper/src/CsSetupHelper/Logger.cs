@@ -251,7 +251,7 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                string myDateTimeFormat = "MM/dd/yy, hh:mm:ss";
+                string myDateTimeFormat = "MM/dd/yy, hh:mm:ss tt";
                 System.DateTime dt1 = System.DateTime.Now;
                 string timeStampedAugmentedMessage = string.Format("CMP-C [{0}]: {1}", dt1.ToString(myDateTimeFormat), msg);
                 if (ValidationMode)
@@ -280,7 +280,7 @@ namespace Talrelor.Deployment.SetupHelper
                 string timeStampedAugmentedMessage = string.Empty;
                 if (timeStamp)
                 {
-                    string myDateTimeFormat = "MM/dd/yy, hh:mm:ss";
+                    string myDateTimeFormat = "MM/dd/yy, hh:mm:ss tt";
                     System.DateTime dt1 = System.DateTime.Now;
                     timeStampedAugmentedMessage = string.Format("CMP-C [{0}]: {1}", dt1.ToString(myDateTimeFormat), msg);
                     if (ValidationMode)
@@ -315,7 +315,7 @@ namespace Talrelor.Deployment.SetupHelper
                 string winDir = System.Environment.GetEnvironmentVariable("WinDir");
                 if (string.IsNullOrEmpty(winDir) == false)
                 {
-                    string logErrorFile = System.IO.Path.Combine(winDir, Constants.FileIcsErrorLog);
+                    string logErrorFile = System.IO.Path.Combine(System.IO.Path.Combine(winDir, "Temp"), Constants.FileIcsErrorLog);
                     try
                     {
                         // Create/Open or connect to an InstrumentCompanion Error log.
@@ -330,7 +330,7 @@ namespace Talrelor.Deployment.SetupHelper
                     try
                     {
                         string timeStampedAugmentedMessage = string.Empty;
-                        string myDateTimeFormat = "MM/dd/yy, hh:mm:ss";
+                        string myDateTimeFormat = "MM/dd/yy, hh:mm:ss tt";
                         System.DateTime dt1 = System.DateTime.Now;
                         timeStampedAugmentedMessage = string.Format("CMP-C [{0}]: {1}", dt1.ToString(myDateTimeFormat), msg);
                         if (ValidationMode)

@@ -302,7 +302,7 @@ namespace Talrelor.Deployment.SetupHelper
                                 var existingDependAssyNode = existingAssyNode.ParentNode;
 
                                 // Remove existing policy
-                                assyBinding.RemoveChild(existingDependAssyNode);
+                                existingDependAssyNode.ParentNode.RemoveChild(existingDependAssyNode);
 
                                 // Add dependentAssembly of Instrument.Config
                                 var newRedirNode = redirNode.ParentNode;
@@ -598,7 +598,7 @@ namespace Talrelor.Deployment.SetupHelper
                     XmlNode ildInsNode = componentsRoot.SelectSingleNode("Instruments");
                     XmlNode ildLdrNode = componentsRoot.SelectSingleNode("Loaders");
                     XmlNode existingInsConfigNode = ildInsNode.SelectSingleNode(iRoot);
-                    if (existingInsConfigNode == null || existingInsConfigNode.Name == iRoot)
+                    if (existingInsConfigNode == null || (insPresent && existingInsConfigNode.Name == iRoot))
                     {
                         // does not exist yet
                         if (insPresent)
@@ -652,10 +652,7 @@ namespace Talrelor.Deployment.SetupHelper
                     }
                     else
                     {
-                        // It does not look very likely that we'd end up in this
-                        // else code-block. There is no matching instrument in
-                        // the XML file, but there is a remove or an insert request.
-                        // This probably only happens when someone is manually editing the file.
+                        // The instrument is in the XML file and there is a remove request.
 
                         // exists already
                         if (existingInsConfigNode.Name == iRoot & insRemove)

@@ -32,7 +32,7 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                responseFile.Trim();
+                responseFile = responseFile.Trim();
                 if (File.Exists(responseFile))
                 {
                     // Ensure file is not read only

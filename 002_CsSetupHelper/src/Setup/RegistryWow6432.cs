@@ -159,7 +159,7 @@ namespace Talrelor.Deployment.SetupHelper
                 RegResult result;
                 SECURITY_ATTRIBUTES SAttr = new SECURITY_ATTRIBUTES();
 
-                if (RegCreateKeyEx(inHive, inKey, 0, string.Empty, RegOption.Volatile, RegSAM.WOW64_64Key | RegSAM.Write, SAttr, out hKey, out result) != 0)
+                if (RegCreateKeyEx(inHive, inKey, 0, string.Empty, RegOption.NonVolatile, RegSAM.WOW64_64Key | RegSAM.Write, SAttr, out hKey, out result) != 0)
                 {
                     bResult = false;                  
                 }
@@ -212,7 +212,11 @@ namespace Talrelor.Deployment.SetupHelper
                 StringBuilder lpData = new StringBuilder((int)lpcbData);
 
                 // Make the API call							 
-                RegQueryValueEx(HKEY, inPropertyName, 0, ref lpType, lpData, ref lpcbData);
+                if (RegQueryValueEx(HKEY, inPropertyName, 0, ref lpType, lpData, ref lpcbData) != 0 ||
+                    (lpType != (uint)ValueTypes.REG_SZ && lpType != (uint)ValueTypes.REG_EXPAND_SZ))
+                {
+                    return strResult; //null - no such string value
+                }
                 // Return string to the caller 
                 strResult = lpData.ToString();
 
@@ -255,7 +259,11 @@ namespace Talrelor.Deployment.SetupHelper
                 StringBuilder lpData = new StringBuilder((int)lpcbData);
 
                 // Make the API call							 
-                RegQueryValueEx(HKEY, inPropertyName, 0, ref lpType, lpData, ref lpcbData);
+                if (RegQueryValueEx(HKEY, inPropertyName, 0, ref lpType, lpData, ref lpcbData) != 0 ||
+                    (lpType != (uint)ValueTypes.REG_SZ && lpType != (uint)ValueTypes.REG_EXPAND_SZ))
+                {
+                    return strResult; //null - no such string value
+                }
                 // Return string to the caller 
                 strResult = lpData.ToString();
 
@@ -297,7 +305,7 @@ namespace Talrelor.Deployment.SetupHelper
                     return -1; // key open was unsucessfull
                 }
 
-                uint lpType = (uint)dwType + 1;
+                uint lpType = (uint)dwType;
                 StringBuilder lpData = new StringBuilder((int)1024);
                 lpData = lpData.Append(cbData);
                 uint lpcbData = (uint)lpData.Length + 1;
@@ -381,7 +389,10 @@ namespace Talrelor.Deployment.SetupHelper
                     return -1; // Open key operation was unsucessfull.
                 }
 
-                RegDeleteKey(HKEY, delKeyString);
+                if (RegDeleteKey(HKEY, delKeyString) != 0)
+                {
+                    return -1; // Delete operation was unsucessfull.
+                }
             }
             finally
             {
@@ -415,7 +426,10 @@ namespace Talrelor.Deployment.SetupHelper
                     return -1; // Open key operation was unsucessfull.
                 }
 
-                RegDeleteKey(HKEY, inSubKeyName);
+                if (RegDeleteKey(HKEY, inSubKeyName) != 0)
+                {
+                    return -1; // Delete operation was unsucessfull.
+                }
 
             }
             finally
@@ -460,7 +474,10 @@ namespace Talrelor.Deployment.SetupHelper
                     return -1; // Open key operation was unsucessfull.
                 }
 
-                RegDeleteKeyValue(HKEY, delKeyString, lpValueName);
+                if (RegDeleteKeyValue(HKEY, delKeyString, lpValueName) != 0)
+                {
+                    return -1; // Delete operation was unsucessfull.
+                }
 
             }
             finally
@@ -496,7 +513,10 @@ namespace Talrelor.Deployment.SetupHelper
                     return -1; // Open key operation was unsucessfull.
                 }
 
-                RegDeleteKeyValue(HKEY, inSubKey, lpValueName);
+                if (RegDeleteKeyValue(HKEY, inSubKey, lpValueName) != 0)
+                {
+                    return -1; // Delete operation was unsucessfull.
+                }
             }
             finally
             {
@@ -531,7 +551,10 @@ namespace Talrelor.Deployment.SetupHelper
                 {
                     return -1; // Open key operation was unsucessfull.
                 }
-                RegDeleteValue(HKEY, lpValueName);
+                if (RegDeleteValue(HKEY, lpValueName) != 0)
+                {
+                    return -1; // Delete operation was unsucessfull.
+                }
             }
             finally
             {
@@ -548,7 +571,7 @@ namespace Talrelor.Deployment.SetupHelper
         public static int DeleteRegTree(UIntPtr inHive, string inSubKey)
         {
             IntPtr HKEY = IntPtr.Zero;
-            RegSAM key64 = RegSAM.WOW64_64Key | RegSAM.Write; 
+            RegSAM key64 = RegSAM.WOW64_64Key | RegSAM.AllAccess; 
             // To Allow access to edit keys in the 32-Bit Registry View from 64-Bit Applications requires that we pass the
             // KEY_WOW64_32KEY (0x0200) constant along with the KEYisSET_VALUE (0x0002) constant as the samDesired value in
             // the RegOpenKeyEx() call.To Allow access to edit keys in the 64-Bit Registry View from 32-Bit Applications requires that we pass the
@@ -572,7 +595,10 @@ namespace Talrelor.Deployment.SetupHelper
                     return -1;
                 }
 
-                RegDeleteTree(HKEY, delKeyString);
+                if (RegDeleteTree(HKEY, delKeyString) != 0)
+                {
+                    return -1; // Delete operation was unsucessfull.
+                }
             }
             finally
             {
@@ -590,6 +616,8 @@ namespace Talrelor.Deployment.SetupHelper
                 return HKEY_LOCAL_MACHINE;
             else if (inString == "HKEY_CURRENT_USER")
                 return HKEY_CURRENT_USER;
+            else if (inString == "HKEY_CLASSES_ROOT")
+                return HKEY_CLASSES_ROOT;
             else
                 return UIntPtr.Zero;
         }
@@ -761,6 +789,7 @@ namespace Talrelor.Deployment.SetupHelper
             catch (Exception e)
             {
                 System.Diagnostics.Debug.WriteLine("SetRegKeyValue64 returns " + e.Message + "", "RegistryWow6432: Save Setup Exception");
+                return -1;
             }
             finally
             {

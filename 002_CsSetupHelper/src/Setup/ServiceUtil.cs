@@ -21,12 +21,13 @@ namespace Talrelor.Deployment.SetupHelper
                 if ((sc.ServiceName.ToUpper() == svcNameLocal.ToUpper()) && (sc.Status != ServiceControllerStatus.Running))
                 {
                     sc.Start();
-                        sc.WaitForStatus(ServiceControllerStatus.Running);
+                        sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
                 }
             }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.WriteToErrorLog(ex.Message);
             }
         }
 
@@ -42,7 +43,13 @@ namespace Talrelor.Deployment.SetupHelper
                 }
 
                 TimeSpan tm = new TimeSpan(0, 0, 5);
-                sc.WaitForStatus(ServiceControllerStatus.Stopped, tm);
+                try
+                {
+                    sc.WaitForStatus(ServiceControllerStatus.Stopped, tm);
+                }
+                catch (System.ServiceProcess.TimeoutException)
+                {
+                }
                 if (sc.Status == ServiceControllerStatus.Stopped)
                 {
                     stopped = true;
@@ -72,8 +79,9 @@ namespace Talrelor.Deployment.SetupHelper
                     foreach (ManagementObject d in query.Get())
                         d.Delete();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.WriteToErrorLog(ex.Message);
             }
         }
 
@@ -91,8 +99,9 @@ namespace Talrelor.Deployment.SetupHelper
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.WriteToErrorLog(ex.Message);
             }
 
             return ret;

@@ -351,7 +351,7 @@ namespace Talrelor.Deployment.SetupHelper
                 // remove yet duplicate string array.
                 Dictionary<string, bool> tokens = new Dictionary<string, bool>();
                 // currently ( only option) split by both semi-colon and white-space characters.
-                foreach (string s in vs.Split(new char[] { ' ', ',', ';', '.' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string s in vs.Split(new char[] { ' ', ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (!tokens.ContainsKey(s))
                     tokens.Add(s, true);
@@ -899,7 +899,7 @@ namespace Talrelor.Deployment.SetupHelper
                 }
                 else
                 {
-                    FileUtil.AddRemoveChecksumEntry("Instrument", "WPC", string.Empty, string.Empty, false);
+                    FileUtil.AddRemoveChecksumEntry("Instrument", "WPrep", string.Empty, string.Empty, false);
                 }
 
                 if (Utilities.IsICSInstalled("{EEC69986-33D2-4592-8381-6FA3CCF9C9E6}") == true)

@@ -773,7 +773,7 @@ namespace Talrelor.Deployment.SetupHelper
         public static void SetConsoleComponentsRefCount()
         {
             const string SharedDllsKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\SharedDLLs";
-            string componentsFile = Path.Combine(ICSInstallDir, "Bin/" + Constants.ConsoleComponentsXml);
+            string componentsFile = Path.Combine(ICSInstallDir, "Bin", Constants.ConsoleComponentsXml);
 
             string count = RegistryUtilEx.RegGetValue(SharedDllsKey, componentsFile);
             if (string.IsNullOrEmpty(count) || count == "0")

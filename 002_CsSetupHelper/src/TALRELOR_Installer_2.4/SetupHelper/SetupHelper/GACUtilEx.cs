@@ -554,7 +554,7 @@ namespace Talrelor.Deployment.SetupHelper
                         AppDomain newDomain = AppDomain.CreateDomain("PseudoAppDomain");
                         newDomain.SetData("assembly", file);
                         newDomain.DoCallBack(new CrossAppDomainDelegate(LoaderCallback));
-                        int cultureId = (int)newDomain.GetData("culture");
+                        int cultureId = Convert.ToInt32(newDomain.GetData("culture"));
                         AppDomain.Unload(newDomain);
 
                         if (fileName != null && cultureId == EN_US_LCID)

@@ -320,7 +320,7 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool operator ==(FlashHeader lhs, FlashHeader rhs)
         {
-            if (Object.Equals(lhs, rhs))
+            if (Object.ReferenceEquals(lhs, rhs))
                 return true;
 
             if (Object.Equals(lhs, null) || Object.Equals(rhs, null))

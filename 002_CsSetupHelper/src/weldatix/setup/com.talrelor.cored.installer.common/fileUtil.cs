@@ -67,6 +67,7 @@ namespace Talrelor.Deployment.SetupHelper
             }
             catch (Exception)
             {
+                return false;
             }
             return true;
         }
@@ -201,7 +202,7 @@ namespace Talrelor.Deployment.SetupHelper
                     if (ex is FileNotFoundException)
                     {
                         FileNotFoundException e = ex as FileNotFoundException;
-                        Logger.WriteToAllLogs(string.Format(Program.ResourceManager.GetString("ICI_Error_Config_Components_File_Not_Found"), e.Message));
+                        Logger.WriteToAllLogs(string.Format(Program.ResourceManager.GetString("ICI_Error_Config_Components_File_Not_Found"), e.FileName));
                         Logger.WriteToErrorLog(e.Message);
                     }
                     else
@@ -1272,7 +1273,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                                         if (!string.IsNullOrEmpty(lib))
                                         {
-                                            moduleLibNames.Add(module, lib);
+                                            moduleLibNames[module] = lib;
                                         }
                                     }
                                 }
@@ -1331,7 +1332,7 @@ namespace Talrelor.Deployment.SetupHelper
                                         string module = node.InnerText;
                                         if (!string.IsNullOrEmpty(module))
                                         {
-                                            moduleLibNames.Add(module, di.Name);
+                                            moduleLibNames[module] = di.Name;
                                         }
                                     }
                                 }
@@ -1343,7 +1344,7 @@ namespace Talrelor.Deployment.SetupHelper
                                         string module = node.InnerText;
                                         if (!string.IsNullOrEmpty(module))
                                         {
-                                            moduleLibNames.Add(module, di.Name);
+                                            moduleLibNames[module] = di.Name;
                                         }
                                     }
                                 }
@@ -1922,10 +1923,12 @@ namespace Talrelor.Deployment.SetupHelper
                 }
                 catch (Exception exx)
                 {
+                    Logger.WriteToErrorLog(exx.Message);
                 }
             }
             catch (Exception ex)
             {
+                Logger.WriteToErrorLog(ex.Message);
             }
             incorrectList = incorrectModules;
             return unusedModules;
@@ -1957,10 +1960,12 @@ namespace Talrelor.Deployment.SetupHelper
                 }
                 catch (Exception exx)
                 {
+                    Logger.WriteToErrorLog(exx.Message);
                 }
             }
             catch (Exception ex)
             {
+                Logger.WriteToErrorLog(ex.Message);
             }
         }
 
