@@ -74,11 +74,12 @@ namespace SetupTools.Tests
         public void InsertWithTlReplacesTheAutoLoaderInstrumentAndAddsItsLoaderAndRemoveTakesBothOut()
         {
             Assert.Equal(0, Run("-iACQ-BSM/ACQ-BSM.xml", "-tl" + root));
+            Assert.Equal(0, Run("-iACQ-BSM/ACQ-BSM.xml", "-tl" + root));
 
             XmlDocument loader = Load("Bin/AutoLoader.xml");
             Assert.Equal("new", loader.SelectSingleNode("/AutoLoader/Instruments/BSM/@type").Value);
             Assert.Equal(1, loader.SelectNodes("/AutoLoader/Instruments/BSM").Count);
-            Assert.NotNull(loader.SelectSingleNode("/AutoLoader/Loaders/BSMLoader"));
+            Assert.Equal(1, loader.SelectNodes("/AutoLoader/Loaders/BSMLoader").Count);
 
             Assert.Equal(0, Run("-rACQ-BSM/ACQ-BSM.xml", "-tl" + root));
             loader = Load("Bin/AutoLoader.xml");

@@ -151,13 +151,14 @@ namespace SetupTools.Tests
             Host.Write("HTML/ACQ-BSM/ACQ-BOTTLES.xml", "<ACQ-BOTTLES><InstrumentConfig><ACQ-BOTTLES /></InstrumentConfig></ACQ-BOTTLES>");
 
             FileUtil.AddRemoveModulesConfig(new Hashtable(), false);
+            FileUtil.AddRemoveModulesConfig(new Hashtable(), false);
 
             var components = Host.Load(Path.Combine(Host.Ics, "Bin/AcquityComponents.xml"));
             Assert.NotNull(components.SelectSingleNode("/AcquityComponents/InstrumentConfig/ACQ-BSM"));
             Assert.NotNull(components.SelectSingleNode("/AcquityComponents/InstrumentConfig/ACQ-BOTTLES"));
             var autoLoader = Host.Load(Path.Combine(Host.Ics, "Bin/AutoLoader.xml"));
             Assert.NotNull(autoLoader.SelectSingleNode("/AutoLoader/Instruments/ACQ-BSM"));
-            Assert.NotNull(autoLoader.SelectSingleNode("/AutoLoader/Loaders/ACQ-BSMLoader"));
+            Assert.Equal(1, autoLoader.SelectNodes("/AutoLoader/Loaders/ACQ-BSMLoader").Count);
 
             ModuleHandler handler = new ModuleHandler();
             handler.SetFile(Host.Ics, "Bin/AutoLoader.xml");

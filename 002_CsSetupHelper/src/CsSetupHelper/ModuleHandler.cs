@@ -633,6 +633,11 @@ namespace Talrelor.Deployment.SetupHelper
                                             iRoot,
                                             this.ComponentFile);
                                     }
+                                    XmlNode existingLoaderNode = ildLdrNode.SelectSingleNode(iRoot + "Loader");
+                                    if (existingLoaderNode != null)
+                                    {
+                                        ildLdrNode.RemoveChild(existingLoaderNode);
+                                    }
                                     docf = imageDocument.CreateDocumentFragment();
                                     docf.InnerXml = loaderCustomization;
                                     imp = componentsDocument.ImportNode(docf, true);

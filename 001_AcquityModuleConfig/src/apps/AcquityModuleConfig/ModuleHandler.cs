@@ -498,6 +498,12 @@ namespace AcquityModuleConfig
                                     Console.WriteLine("Inserting {0} Loader in {1}", instrumentName, ComponentFile);
                                 }
 
+                                XmlNode existingLoaderNode = loadersNode.SelectSingleNode(instrumentName + "Loader");
+                                if (existingLoaderNode != null)
+                                {
+                                    loadersNode.RemoveChild(existingLoaderNode);
+                                }
+
                                 frag = fileDoc.CreateDocumentFragment();
                                 frag.InnerXml = loaderInnerText;
                                 importNode = componentDoc.ImportNode(frag, true);
