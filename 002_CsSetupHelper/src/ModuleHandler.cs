@@ -228,7 +228,7 @@ namespace Talrelor.Deployment.SetupHelper
             nsmgr.AddNamespace(string.Empty, ASM_1_NS);
 
             // Change to navigator
-            XPathNavigator rootNav = doc.CreateNavigator();
+            doc.CreateNavigator();
 
             // Locate runtime node
             XmlNode runtimeNode = doc.SelectSingleNode("//runtime");
@@ -239,12 +239,12 @@ namespace Talrelor.Deployment.SetupHelper
             }
 
             // Talrelor policy fragment file
-            XPathDocument wtePolicy = new XPathDocument(TalrelorMachinePolicyFragment);
-            XPathNavigator wtePolicyNav = wtePolicy.CreateNavigator();
+            XPathDocument talrelorPolicy = new XPathDocument(TalrelorMachinePolicyFragment);
+            XPathNavigator talrelorPolicyNav = talrelorPolicy.CreateNavigator();
 
             // Create a test navigator of the Talrelor policy fragment
             // Define namespace resolver for Talrelor policy fragment
-            XmlNamespaceManager nsPrefix = new XmlNamespaceManager(wtePolicyNav.NameTable);
+            XmlNamespaceManager nsPrefix = new XmlNamespaceManager(talrelorPolicyNav.NameTable);
 
             // Add prefix to default namespace for XPath
             nsPrefix.AddNamespace("wat", ASM_1_NS);
@@ -252,30 +252,30 @@ namespace Talrelor.Deployment.SetupHelper
             // Locate assembly node of Microsoft config file
             // assemblyBinding node is the location to insert new binding
             const string WAT_NS_PREF = "wat";
-            XmlNode assyBinding = runtimeNode.SelectSingleNode("wat:assemblyBinding", nsPrefix);
-            if (assyBinding == null)
+            XmlNode assemblyBindingNode = runtimeNode.SelectSingleNode("wat:assemblyBinding", nsPrefix);
+            if (assemblyBindingNode == null)
             {
                 // Create assembly node
-                assyBinding = doc.CreateElement("assemblyBinding", ASM_1_NS);
+                assemblyBindingNode = doc.CreateElement("assemblyBinding", ASM_1_NS);
 
-                if (assyBinding == null)
+                if (assemblyBindingNode == null)
                 {
                     Console.WriteLine("Cannot find/create assyBinding node of Microsoft policy file");
                     return -1;
                 }
 
                 // Add assembly node as child of runtime node
-                runtimeNode.AppendChild(assyBinding);
+                runtimeNode.AppendChild(assemblyBindingNode);
             }
 
             if (policyFragment.StartsWith("-pi"))
             {
-                XmlDocument wtePolicyFragment = new XmlDocument();
+                XmlDocument talrelorPolicyFragment = new XmlDocument();
 
-                wtePolicyFragment.Load(TalrelorMachinePolicyFragment);
+                talrelorPolicyFragment.Load(TalrelorMachinePolicyFragment);
 
                 // Locate dependentAssembly node(s).
-                XmlNodeList dependAssemblyNodes = wtePolicyFragment.SelectSingleNode("runtime/" + WAT_NS_PREF + ":assemblyBinding", nsPrefix).SelectNodes(WAT_NS_PREF + ":dependentAssembly", nsPrefix);
+                XmlNodeList dependAssemblyNodes = talrelorPolicyFragment.SelectSingleNode("runtime/" + WAT_NS_PREF + ":assemblyBinding", nsPrefix).SelectNodes(WAT_NS_PREF + ":dependentAssembly", nsPrefix);
 
                 // Find Microsoft config file node matching dependentAssembly name.
                 foreach (XmlNode node in dependAssemblyNodes)
@@ -306,14 +306,14 @@ namespace Talrelor.Deployment.SetupHelper
 
                                 // Add dependentAssembly of Instrument.Config
                                 var newRedirNode = redirNode.ParentNode;
-                                assyBinding.AppendChild(doc.ImportNode(newRedirNode, true));
+                                assemblyBindingNode.AppendChild(doc.ImportNode(newRedirNode, true));
                             }
                         }
                         else
                         {
                             // Add dependentAssembly of Instrument.Config
                             var newRedirNode = redirNode.ParentNode;
-                            assyBinding.AppendChild(doc.ImportNode(newRedirNode, true));
+                            assemblyBindingNode.AppendChild(doc.ImportNode(newRedirNode, true));
                         }
                     }
                 }
@@ -322,7 +322,7 @@ namespace Talrelor.Deployment.SetupHelper
             if (policyFragment.StartsWith("-pr"))
             {
                 // Locate assemblyIdentity attributes
-                var policyFragmentNode = wtePolicyNav.Select("//runtime//" + WAT_NS_PREF + ":assemblyIdentity/@name", nsPrefix);
+                var policyFragmentNode = talrelorPolicyNav.Select("//runtime//" + WAT_NS_PREF + ":assemblyIdentity/@name", nsPrefix);
 
                 // Find Microsoft config file node matching assemblyIdentity attribute.
                 while (policyFragmentNode.MoveNext())
@@ -336,11 +336,11 @@ namespace Talrelor.Deployment.SetupHelper
                             policyNameToRemove);
 
                         // Locate node to remove
-                        var removeNode = assyBinding.SelectSingleNode(findNodeXPath, nsPrefix);
+                        var removeNode = assemblyBindingNode.SelectSingleNode(findNodeXPath, nsPrefix);
                         if (removeNode != null)
                         {
                             // Remove existing policy
-                            assyBinding.RemoveChild(removeNode);
+                            assemblyBindingNode.RemoveChild(removeNode);
                         }
                     }
                 }
@@ -401,20 +401,20 @@ namespace Talrelor.Deployment.SetupHelper
                 Console.WriteLine(modInfo);
             }
 
-            string insType = modInfo.ToLower();
-            string customFormsVersionFile = string.Empty;
+            string modData = modInfo.ToLower();
+            string modFile = string.Empty;
             string loaderCustomization = null;
 
-            bool insPresent = modInfo.StartsWith("-i");
-            bool insRemove = modInfo.StartsWith("-r");
+            bool insertModule = modInfo.StartsWith("-i");
+            bool removeModule = modInfo.StartsWith("-r");
 
             // -f is to update the instrument version
             // number, not the framework version number
             bool updateVersion = modInfo.StartsWith("-f");
 
-            if (insType.Length > 2)
+            if (modData.Length > 2)
             {
-                customFormsVersionFile = this.InstrumentPath + modInfo.Substring(2);
+                modFile = this.InstrumentPath + modInfo.Substring(2);
             }
             else
             {
@@ -426,17 +426,17 @@ namespace Talrelor.Deployment.SetupHelper
                 return -1;
             }
 
-            if (!File.Exists(customFormsVersionFile))
+            if (!File.Exists(modFile))
             {
                 if (debugOutput)
                 {
-                    Console.WriteLine("File not found: " + customFormsVersionFile);
+                    Console.WriteLine("File not found: " + modFile);
                 }
 
                 return -1;
             }
 
-            if ((insPresent || insRemove) && !File.Exists(this.ComponentFile))
+            if ((insertModule || removeModule) && !File.Exists(this.ComponentFile))
             {
                 if (debugOutput)
                 {
@@ -447,92 +447,91 @@ namespace Talrelor.Deployment.SetupHelper
             }
 
             // open instrument version file
-            XmlDocument imageDocument = new XmlDocument();
-            imageDocument.Load(customFormsVersionFile);
+            XmlDocument moduleDocument = new XmlDocument();
+            moduleDocument.Load(modFile);
 
             // choose root element
-            XmlNode imageRoot = imageDocument.DocumentElement;
+            XmlNode moduleRoot = moduleDocument.DocumentElement;
 
-            string iRoot = imageRoot.Name;
+            string instrumentName = moduleRoot.Name;
 
             if (this.instrumentType != null)
             {
-                iRoot = this.instrumentType;
+                instrumentName = this.instrumentType;
             }
 
-            string innerConfig = null;
-            string loaderConfig = null;
+            string instrumentConfig = null;
             string customForms = null;
 
             if (this.DoLoader)
             {
                 // <Loader>
                 // * insert new loader / customization info depending
-                XmlNode iltroot = imageRoot.SelectSingleNode("Loader");
-                if (iltroot == null)
+                XmlNode loaderNode = moduleRoot.SelectSingleNode("Loader");
+                if (loaderNode == null)
                 {
                     // nothing for the autoloader exists
                     if (debugOutput)
                     {
-                        Console.WriteLine("{0} contains no AutoLoader configuration", customFormsVersionFile);
+                        Console.WriteLine("{0} contains no AutoLoader configuration", modFile);
                     }
                     return 0;
                 }
                 else
                 {
                     // The Autoloader exists, get loader info for new instrument and it's custom loader
-                    XmlNode illInsConfigNode = iltroot.SelectSingleNode("Instruments");
-                    if (illInsConfigNode == null)
+                    XmlNode instrumentsNode = loaderNode.SelectSingleNode("Instruments");
+                    if (instrumentsNode == null)
                     {
                         if (debugOutput)
                         {
-                            Console.WriteLine("{0} contains no AutoLoader Instrument configuration", customFormsVersionFile);
+                            Console.WriteLine("{0} contains no AutoLoader Instrument configuration", modFile);
                         }
                         return 0;
                     }
                     else
                     {
-                        XmlNode innerIllConfigNode = illInsConfigNode.SelectSingleNode(iRoot);
+                        XmlNode instrumentConfigNode = instrumentsNode.SelectSingleNode(instrumentName);
 
-                        if (innerIllConfigNode == null)
+                        if (instrumentConfigNode == null)
                         {
                             // nothing for the autoloader exists
                             if (debugOutput)
                             {
                                 Console.WriteLine(
                                     "{0} contains no AutoLoader Instrument configuration for {1}",
-                                    customFormsVersionFile,
-                                    iRoot);
+                                    modFile,
+                                    instrumentName);
                             }
                             return 0;
                         }
 
-                        innerConfig = innerIllConfigNode.OuterXml;
+                        instrumentConfig = instrumentConfigNode.OuterXml;
 
-                        XmlNode illLdrConfigNode = iltroot.SelectSingleNode("Loaders");
-                        if (illLdrConfigNode == null)
+                        XmlNode loadersNode = loaderNode.SelectSingleNode("Loaders");
+                        if (loadersNode == null)
                         {
                             if (debugOutput)
                             {
-                                Console.WriteLine("{0} contains no AutoLoader Loaders", customFormsVersionFile);
+                                Console.WriteLine("{0} contains no AutoLoader Loaders", modFile);
                             }
                         }
                         else
                         {
-                            XmlNode innerIllLdrConfigNode = illLdrConfigNode.SelectSingleNode(iRoot + "Loader");
-                            if (innerIllLdrConfigNode == null)
+                            XmlNode loaderConfigNode = loadersNode.SelectSingleNode(instrumentName + "Loader");
+                            if (loaderConfigNode == null)
                             {
                                 if (debugOutput)
                                 {
                                     Console.WriteLine(
                                         "{0} contains no AutoLoader custom loader for {1}",
-                                        customFormsVersionFile,
-                                        iRoot);
+                                        modFile,
+                                        instrumentName);
                                 }
                             }
                             else
                             {
-                                loaderCustomization = innerIllLdrConfigNode.OuterXml;
+                                loaderCustomization = loaderConfigNode.OuterXml;
                             }
                         }
                     }
@@ -544,47 +543,47 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 // <CustomForms>
                 // * insert new custom forms info
-                XmlNode iltroot = imageRoot.SelectSingleNode("CustomForms");
-                if (iltroot == null)
+                XmlNode customFormsNode = moduleRoot.SelectSingleNode("CustomForms");
+                if (customFormsNode == null)
                 {
                     // nothing to do
                     if (debugOutput)
                     {
-                        Console.WriteLine("{0} contains no CustomForms configuration", customFormsVersionFile);
+                        Console.WriteLine("{0} contains no CustomForms configuration", modFile);
                     }
                     return 0;
                 }
 
-                customForms = iltroot.InnerXml;
+                customForms = customFormsNode.InnerXml;
 
                 // </CustomForms>
             }
             else
             {
                 // <InstrumentConfig>
-                XmlNode innerNode = null;
+                XmlNode instrumentConfigNode = null;
                 if (instrumentType == null)
                 {
-                    innerNode = imageRoot.SelectSingleNode("InstrumentConfig");
+                    instrumentConfigNode = moduleRoot.SelectSingleNode("InstrumentConfig");
                 }
                 else
                 {
-                    innerNode = imageRoot.SelectSingleNode(String.Format("//{0}/InstrumentConfig", instrumentType));
+                    instrumentConfigNode = moduleRoot.SelectSingleNode(String.Format("//{0}/InstrumentConfig", instrumentType));
                 }
 
-                if (innerNode != null)
+                if (instrumentConfigNode != null)
                 {
-                    innerConfig = innerNode.SelectSingleNode(iRoot).OuterXml;
+                    instrumentConfig = instrumentConfigNode.SelectSingleNode(instrumentName).OuterXml;
                 }
                 else
                 {
-                    innerConfig = imageRoot.OuterXml;
+                    instrumentConfig = moduleRoot.OuterXml;
                 }
 
                 // </InstrumentConfig>
             }
 
-            if (insPresent | insRemove)
+            if (insertModule | removeModule)
             {
                 // open Talrelor Components file
                 XmlDocument componentsDocument = new XmlDocument();
@@ -595,13 +594,13 @@ namespace Talrelor.Deployment.SetupHelper
                 {
                     // <Loader>
                     // * insert loader info for instrument
-                    XmlNode ildInsNode = componentsRoot.SelectSingleNode("Instruments");
-                    XmlNode ildLdrNode = componentsRoot.SelectSingleNode("Loaders");
-                    XmlNode existingInsConfigNode = ildInsNode.SelectSingleNode(iRoot);
-                    if (existingInsConfigNode == null || (insPresent && existingInsConfigNode.Name == iRoot))
+                    XmlNode instrumentsNode = componentsRoot.SelectSingleNode("Instruments");
+                    XmlNode loadersNode = componentsRoot.SelectSingleNode("Loaders");
+                    XmlNode existingInsConfigNode = instrumentsNode.SelectSingleNode(instrumentName);
+                    if (existingInsConfigNode == null || (insertModule && existingInsConfigNode.Name == instrumentName))
                     {
                         // does not exist yet
-                        if (insPresent)
+                        if (insertModule)
                         {
                             if (existingInsConfigNode != null)
                             {
@@ -611,37 +610,37 @@ namespace Talrelor.Deployment.SetupHelper
                             // insert the instrument info
                             if (debugOutput)
                             {
-                                Console.WriteLine("Inserting {0} in {1}", iRoot, this.ComponentFile);
+                                Console.WriteLine("Inserting {0} in {1}", instrumentName, this.ComponentFile);
                             }
-                            XmlDocumentFragment docf = imageDocument.CreateDocumentFragment();
-                            docf.InnerXml = innerConfig;
-                            XmlNode imp = componentsDocument.ImportNode(docf, true);
+                            XmlDocumentFragment fragment = moduleDocument.CreateDocumentFragment();
+                            fragment.InnerXml = instrumentConfig;
+                            XmlNode importNode = componentsDocument.ImportNode(fragment, true);
 
                             // insert instrument loader info
-                            ildInsNode.AppendChild(imp);
+                            instrumentsNode.AppendChild(importNode);
 
                             // insert loader loader info
                             if (loaderCustomization != null)
                             {
                                 // insert instrument loader customization
-                                if (ildLdrNode != null)
+                                if (loadersNode != null)
                                 {
                                     if (debugOutput)
                                     {
                                         Console.WriteLine(
                                             "Inserting {0} Loader in {1}",
-                                            iRoot,
+                                            instrumentName,
                                             this.ComponentFile);
                                     }
-                                    XmlNode existingLoaderNode = ildLdrNode.SelectSingleNode(iRoot + "Loader");
+                                    XmlNode existingLoaderNode = loadersNode.SelectSingleNode(instrumentName + "Loader");
                                     if (existingLoaderNode != null)
                                     {
-                                        ildLdrNode.RemoveChild(existingLoaderNode);
+                                        loadersNode.RemoveChild(existingLoaderNode);
                                     }
-                                    docf = imageDocument.CreateDocumentFragment();
-                                    docf.InnerXml = loaderCustomization;
-                                    imp = componentsDocument.ImportNode(docf, true);
-                                    ildLdrNode.AppendChild(imp);
+                                    fragment = moduleDocument.CreateDocumentFragment();
+                                    fragment.InnerXml = loaderCustomization;
+                                    importNode = componentsDocument.ImportNode(fragment, true);
+                                    loadersNode.AppendChild(importNode);
                                 }
                             }
                             componentsDocument.Save(this.ComponentFile);
@@ -651,7 +650,7 @@ namespace Talrelor.Deployment.SetupHelper
                             // insert specified, but it already exists, skipping
                             if (debugOutput)
                             {
-                                Console.WriteLine("{0} already exists in {1}", iRoot, this.ComponentFile);
+                                Console.WriteLine("{0} already exists in {1}", instrumentName, this.ComponentFile);
                             }
                         }
                     }
@@ -660,7 +659,7 @@ namespace Talrelor.Deployment.SetupHelper
                         // The instrument is in the XML file and there is a remove request.
 
                         // exists already
-                        if (existingInsConfigNode.Name == iRoot & insRemove)
+                        if (existingInsConfigNode.Name == instrumentName & removeModule)
                         {
                             XmlNode removeNode = componentsRoot.SelectSingleNode("Instruments");
 
@@ -677,11 +676,11 @@ namespace Talrelor.Deployment.SetupHelper
 
                                 removeNode.RemoveChild(existingInsConfigNode);
                                 componentsDocument.Save(this.ComponentFile);
-                                existingInsConfigNode = removeNode.SelectSingleNode(iRoot);
+                                existingInsConfigNode = removeNode.SelectSingleNode(instrumentName);
                             }
 
                             // remove loader node
-                            XmlNode loaderNode = ildLdrNode.SelectSingleNode(iRoot + "Loader");
+                            XmlNode loaderNode = loadersNode.SelectSingleNode(instrumentName + "Loader");
                             while (loaderNode != null)
                             {
                                 // remove custom loader
@@ -692,9 +691,9 @@ namespace Talrelor.Deployment.SetupHelper
                                         loaderNode.Name,
                                         this.ComponentFile);
                                 }
-                                ildLdrNode.RemoveChild(loaderNode);
+                                loadersNode.RemoveChild(loaderNode);
                                 componentsDocument.Save(this.ComponentFile);
-                                loaderNode = ildLdrNode.SelectSingleNode(iRoot + "Loader");
+                                loaderNode = loadersNode.SelectSingleNode(instrumentName + "Loader");
                             }
                         }
                     }
@@ -707,27 +706,27 @@ namespace Talrelor.Deployment.SetupHelper
                     // * insert new custom forms node
 
                     // Remove existing custom forms node
-                    XmlNode existingCFNode = componentsRoot.SelectSingleNode("CustomForms");
-                    if (existingCFNode != null)
+                    XmlNode existingCustomFormsNode = componentsRoot.SelectSingleNode("CustomForms");
+                    if (existingCustomFormsNode != null)
                     {
-                        componentsRoot.RemoveChild(existingCFNode);
+                        componentsRoot.RemoveChild(existingCustomFormsNode);
                         componentsDocument.Save(this.ComponentFile);
                     }
 
                     // Add custom forms node
-                    if (insPresent)
+                    if (insertModule)
                     {
                         // add new custom forms info
                         XmlElement customFormsElement = componentsDocument.CreateElement("CustomForms");
                         componentsRoot.AppendChild(customFormsElement);
-                        existingCFNode = componentsRoot.SelectSingleNode("CustomForms");
+                        existingCustomFormsNode = componentsRoot.SelectSingleNode("CustomForms");
 
-                        XmlDocumentFragment docf = imageDocument.CreateDocumentFragment();
-                        docf.InnerXml = customForms;
-                        XmlNode imp = componentsDocument.ImportNode(docf, true);
+                        XmlDocumentFragment fragment = moduleDocument.CreateDocumentFragment();
+                        fragment.InnerXml = customForms;
+                        XmlNode importNode = componentsDocument.ImportNode(fragment, true);
 
                         // insert custom forms info
-                        existingCFNode.AppendChild(imp);
+                        existingCustomFormsNode.AppendChild(importNode);
                         componentsDocument.Save(this.ComponentFile);
                     }
 
@@ -735,39 +734,39 @@ namespace Talrelor.Deployment.SetupHelper
                 }
                 else
                 {
-                    XmlNode insNode = componentsRoot.SelectSingleNode("InstrumentConfig");
-                    XmlNode existingInsConfigNode = insNode.SelectSingleNode(iRoot);
+                    XmlNode instrumentConfigNode = componentsRoot.SelectSingleNode("InstrumentConfig");
+                    XmlNode existingInsConfigNode = instrumentConfigNode.SelectSingleNode(instrumentName);
                     if (existingInsConfigNode == null)
                     {
                         // does not exist yet
-                        if (insPresent)
+                        if (insertModule)
                         {
                             // insert the instrument info
                             if (debugOutput)
                             {
-                                Console.WriteLine("Inserting {0} in {1}", iRoot, this.ComponentFile);
+                                Console.WriteLine("Inserting {0} in {1}", instrumentName, this.ComponentFile);
                             }
-                            XmlDocumentFragment docf = imageDocument.CreateDocumentFragment();
-                            docf.InnerXml = innerConfig;
-                            XmlNode imp = componentsDocument.ImportNode(docf, true);
-                            insNode.AppendChild(imp);
+                            XmlDocumentFragment fragment = moduleDocument.CreateDocumentFragment();
+                            fragment.InnerXml = instrumentConfig;
+                            XmlNode importNode = componentsDocument.ImportNode(fragment, true);
+                            instrumentConfigNode.AppendChild(importNode);
                             componentsDocument.Save(this.ComponentFile);
                         }
                     }
                     else
                     {
                         // exists already
-                        if (insPresent)
+                        if (insertModule)
                         {
                             if (debugOutput)
                             {
                                 Console.WriteLine(
                                     "No need to insert {0} in {1}: already exists",
-                                    iRoot,
+                                    instrumentName,
                                     this.ComponentFile);
                             }
                         }
-                        else if (existingInsConfigNode.Name == iRoot & insRemove)
+                        else if (existingInsConfigNode.Name == instrumentName & removeModule)
                         {
                             // remove
                             while (existingInsConfigNode != null)
@@ -779,14 +778,14 @@ namespace Talrelor.Deployment.SetupHelper
                                         existingInsConfigNode.Name,
                                         this.ComponentFile);
                                 }
-                                insNode.RemoveChild(existingInsConfigNode);
+                                instrumentConfigNode.RemoveChild(existingInsConfigNode);
                                 componentsDocument.Save(this.ComponentFile);
                                 if (debugOutput)
                                 {
                                     Console.WriteLine("Display the XML File:");
                                     Console.WriteLine(componentsDocument.OuterXml);
                                 }
-                                existingInsConfigNode = insNode.SelectSingleNode(iRoot);
+                                existingInsConfigNode = instrumentConfigNode.SelectSingleNode(instrumentName);
                             }
                         }
                     }
@@ -794,11 +793,11 @@ namespace Talrelor.Deployment.SetupHelper
             }
             else if (updateVersion)
             {
-                XmlNode existingInsConfigNode = imageDocument.SelectSingleNode("//VersionString");
+                XmlNode existingInsConfigNode = moduleDocument.SelectSingleNode("//VersionString");
                 if (existingInsConfigNode != null)
                 {
                     existingInsConfigNode.InnerText = versionString;
-                    imageDocument.Save(customFormsVersionFile);
+                    moduleDocument.Save(modFile);
                 }
             }
 

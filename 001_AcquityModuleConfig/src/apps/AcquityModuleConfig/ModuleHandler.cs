@@ -160,15 +160,15 @@ namespace AcquityModuleConfig
             }
             
             //Load the policy fragment
-            XPathDocument wPDoc = new XPathDocument(TalrelorMachinePolicyFragment);
-            XPathNavigator wPNav = wPDoc.CreateNavigator(); //will be used later
+            XPathDocument fragmentXPathDoc = new XPathDocument(TalrelorMachinePolicyFragment);
+            XPathNavigator fragmentNav = fragmentXPathDoc.CreateNavigator(); //will be used later
 
             //Get a namespace manager to deal with the fragment
-            XmlNamespaceManager wPNsManager = new XmlNamespaceManager(wPNav.NameTable);
-            wPNsManager.AddNamespace("wat", xNs);
+            XmlNamespaceManager policyNsManager = new XmlNamespaceManager(fragmentNav.NameTable);
+            policyNsManager.AddNamespace("wat", xNs);
 
             //Does the Microsoft policy file have an assembly binding node?
-            XmlNode assemblyBindingNode = runtimeNode.SelectSingleNode("wat:assemblyBinding", wPNsManager);            
+            XmlNode assemblyBindingNode = runtimeNode.SelectSingleNode("wat:assemblyBinding", policyNsManager);            
             if (assemblyBindingNode == null)
             {
                 assemblyBindingNode = microsoftPolicyDoc.CreateElement("assemblyBinding", xNs);
@@ -184,43 +184,43 @@ namespace AcquityModuleConfig
             //Install new policy fragment into policy file --ASSUME: no overlap from previous fragments --don't want to break policy file
             if (policyFragment.StartsWith("-pi"))
             {
-                XmlDocument wPFragDoc = new XmlDocument();
-                wPFragDoc.Load(TalrelorMachinePolicyFragment);
+                XmlDocument fragmentDoc = new XmlDocument();
+                fragmentDoc.Load(TalrelorMachinePolicyFragment);
 
 
-                XmlNode wPFrag = wPFragDoc.SelectSingleNode(@"runtime/wat:assemblyBinding", wPNsManager); 
-                XmlNodeList wPFragAssyNodes = wPFrag.SelectNodes(@"wat:dependentAssembly", wPNsManager);
-                foreach (XmlNode wDA in wPFragAssyNodes)
+                XmlNode fragmentBindingNode = fragmentDoc.SelectSingleNode(@"runtime/wat:assemblyBinding", policyNsManager); 
+                XmlNodeList fragmentAssemblyNodes = fragmentBindingNode.SelectNodes(@"wat:dependentAssembly", policyNsManager);
+                foreach (XmlNode dependentAssemblyNode in fragmentAssemblyNodes)
                 {
-                    XmlNode wPIdNode = wDA.SelectSingleNode(@"wat:assemblyIdentity", wPNsManager);
-                    string wPAssyNameStr = wPIdNode.Attributes["name"].InnerText;
+                    XmlNode identityNode = dependentAssemblyNode.SelectSingleNode(@"wat:assemblyIdentity", policyNsManager);
+                    string assemblyName = identityNode.Attributes["name"].InnerText;
 
-                    XmlNode wBRNode = wDA.SelectSingleNode(@"wat:bindingRedirect", wPNsManager);
-                    string wPNewVersionStr = wBRNode.Attributes["newVersion"].InnerText;
+                    XmlNode redirectNode = dependentAssemblyNode.SelectSingleNode(@"wat:bindingRedirect", policyNsManager);
+                    string newVersion = redirectNode.Attributes["newVersion"].InnerText;
 
 
-                    if ((!string.IsNullOrEmpty(wPAssyNameStr)) && (!string.IsNullOrEmpty(wPNewVersionStr)))
+                    if ((!string.IsNullOrEmpty(assemblyName)) && (!string.IsNullOrEmpty(newVersion)))
                     {
-                        string query = string.Format("//runtime/wat:assemblyBinding/wat:dependentAssembly/wat:bindingRedirect[..//@name='{0}']",wPAssyNameStr);
+                        string query = string.Format("//runtime/wat:assemblyBinding/wat:dependentAssembly/wat:bindingRedirect[..//@name='{0}']",assemblyName);
                           
-                        XmlNode mPBinding = microsoftPolicyDoc.SelectSingleNode(query, wPNsManager);
+                        XmlNode existingRedirectNode = microsoftPolicyDoc.SelectSingleNode(query, policyNsManager);
                         
-                        if(mPBinding != null)
+                        if(existingRedirectNode != null)
                         {
-                            string mPNewVersionStr = mPBinding.Attributes["newVersion"].InnerText;
-                            bool replace = ReplaceWithFragment(wPNewVersionStr, mPNewVersionStr);
+                            string existingVersion = existingRedirectNode.Attributes["newVersion"].InnerText;
+                            bool replace = ReplaceWithFragment(newVersion, existingVersion);
                             if (replace)
                             {
-                                XmlNode oldMFrag = mPBinding.ParentNode;
-                                oldMFrag.ParentNode.RemoveChild(oldMFrag);
-                                XmlNode wNode = wBRNode.ParentNode;
-                                assemblyBindingNode.AppendChild(microsoftPolicyDoc.ImportNode(wNode, true));
+                                XmlNode existingDependentAssemblyNode = existingRedirectNode.ParentNode;
+                                existingDependentAssemblyNode.ParentNode.RemoveChild(existingDependentAssemblyNode);
+                                XmlNode newDependentAssemblyNode = redirectNode.ParentNode;
+                                assemblyBindingNode.AppendChild(microsoftPolicyDoc.ImportNode(newDependentAssemblyNode, true));
                             }
                         }
                         else
                         {
-                            XmlNode wNode = wBRNode.ParentNode;
-                            assemblyBindingNode.AppendChild(microsoftPolicyDoc.ImportNode(wNode, true));
+                            XmlNode newDependentAssemblyNode = redirectNode.ParentNode;
+                            assemblyBindingNode.AppendChild(microsoftPolicyDoc.ImportNode(newDependentAssemblyNode, true));
                         }
                     }
                 }
@@ -229,7 +229,7 @@ namespace AcquityModuleConfig
             //Remove policy fragment from policy file
             if (policyFragment.StartsWith("-pr"))
             {
-                XPathNodeIterator itr = wPNav.Select("//runtime//wat:assemblyIdentity/@name", wPNsManager);
+                XPathNodeIterator itr = fragmentNav.Select("//runtime//wat:assemblyIdentity/@name", policyNsManager);
                 while (itr.MoveNext())
                 {
                     string name = itr.Current.Value;
@@ -237,7 +237,7 @@ namespace AcquityModuleConfig
                     {
                         // remove the existing Target Node
                         string query = string.Format("wat:dependentAssembly[wat:assemblyIdentity/@name='{0}']",name);
-                        XmlNode existingNode = assemblyBindingNode.SelectSingleNode(query, wPNsManager);
+                        XmlNode existingNode = assemblyBindingNode.SelectSingleNode(query, policyNsManager);
                         if (existingNode != null)
                         {
                             assemblyBindingNode.RemoveChild(existingNode);
@@ -254,27 +254,27 @@ namespace AcquityModuleConfig
         {
             bool retVal = false;
 
-            string[] wNewVersion = versionFrag.Split('.');
-            string[] mNewVersion = versionFile.Split('.');
+            string[] fragmentVersion = versionFrag.Split('.');
+            string[] fileVersion = versionFile.Split('.');
 
             //XXX.YYY.ZZZZ.BBBB
-            int wMaj = System.Convert.ToInt32(wNewVersion[0]);
-            int mMaj = System.Convert.ToInt32(mNewVersion[0]);
+            int fragmentMajor = System.Convert.ToInt32(fragmentVersion[0]);
+            int fileMajor = System.Convert.ToInt32(fileVersion[0]);
 
-            int wMin = System.Convert.ToInt32(wNewVersion[1]);
-            int mMin = System.Convert.ToInt32(mNewVersion[1]);
+            int fragmentMinor = System.Convert.ToInt32(fragmentVersion[1]);
+            int fileMinor = System.Convert.ToInt32(fileVersion[1]);
 
 
             //
             // Start with Major,Minor
             //
-            if (wMaj > mMaj)
+            if (fragmentMajor > fileMajor)
             {
                 retVal = true;
             }
-            else if (wMaj == mMaj)
+            else if (fragmentMajor == fileMajor)
             {
-                if (wMin > mMin)
+                if (fragmentMinor > fileMinor)
                 {
                     retVal = true;
                 }
