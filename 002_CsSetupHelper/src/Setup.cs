@@ -64,20 +64,19 @@ namespace Talrelor.Deployment.SetupHelper
             assemblyList.Add("AxInterop.InstrumentEditorControlEDITMGRLib");
             assemblyList.Add("Interop.InstrumentEditorControlEDITMGRLib");
 
-            string dwFrameworkInstallRootMachine = string.Empty;
-            string dwFrameworkInstallRootUser = string.Empty;
+            string frameworkInstallRoot = string.Empty;
 
             string dotNetPath = @"SOFTWARE\Microsoft\.NETFramework";
             if (IntPtr.Size * 8 == 64) dotNetPath = @"SOFTWARE\Wow6432Node\Microsoft\.NETFramework";
             string dataName = @"InstallRoot";
-            RegistryKey Key = Registry.LocalMachine.OpenSubKey(dotNetPath);
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(dotNetPath);
 
-            if (!(Key == null))
+            if (!(key == null))
             {
-                dwFrameworkInstallRootMachine = Key.GetValue(dataName).ToString();
+                frameworkInstallRoot = key.GetValue(dataName).ToString();
             }
 
-            if (dwFrameworkInstallRootMachine != string.Empty)
+            if (frameworkInstallRoot != string.Empty)
             {
                 foreach (string assemblyName in assemblyList)
                 {
@@ -125,22 +124,22 @@ namespace Talrelor.Deployment.SetupHelper
             assemblyList.Add("AxInterop.InstrumentEditorControlEDITMGRLib.dll", version000);
             assemblyList.Add("Interop.InstrumentEditorControlEDITMGRLib.dll", version000);
 
-            string dwFrameworkInstallRoot = string.Empty;
+            string frameworkInstallRoot = string.Empty;
             string dotNetChildKey = @"SOFTWARE\Microsoft\.NETFramework";
             if (IntPtr.Size * 8 == 64)
                 dotNetChildKey = @"SOFTWARE\Wow6432Node\Microsoft\.NETFramework";
             string dataName = @"InstallRoot";
-            RegistryKey Key = Registry.LocalMachine.OpenSubKey(dotNetChildKey);
-            if (!(Key == null))
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(dotNetChildKey);
+            if (!(key == null))
             {
-                dwFrameworkInstallRoot = Key.GetValue(dataName).ToString();
+                frameworkInstallRoot = key.GetValue(dataName).ToString();
             }
             else
             {
                 Logger.WriteToAllLogsEx(Program.ResourceManager.GetString("ICI_Error_Dot_Net_Path"));
             }
 
-            if (dwFrameworkInstallRoot != string.Empty)
+            if (frameworkInstallRoot != string.Empty)
             {
                 //get package versions from GAC
                 GACUtilEx.GetLatestVersionEx(assemblyList);
@@ -158,17 +157,16 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                Assembly _assembly = Assembly.GetExecutingAssembly();
+                Assembly assembly = Assembly.GetExecutingAssembly();
 
                 byte[] buf = new byte[] {};
-                using (Stream stream = _assembly.GetManifestResourceStream("Talrelor.Deployment.SetupHelper.Resources.makecksm.exe"))
+                using (Stream stream = assembly.GetManifestResourceStream("Talrelor.Deployment.SetupHelper.Resources.makecksm.exe"))
                 {
                    buf = new byte[stream.Length];
                    stream.Read(buf, 0, buf.Length);
                 }
 
-                string fn = Constants.Skckm2;
-                using (Stream stream = File.Create(Path.Combine(Path.GetTempPath(), fn)))
+                using (Stream stream = File.Create(Path.Combine(Path.GetTempPath(), Constants.Skckm2)))
                 {
                    stream.Write(buf, 0, buf.Length);
                 }
@@ -184,8 +182,7 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                string fn = Constants.Skckm2;
-                string ckPath = Path.Combine(Path.GetTempPath(), fn);
+                string ckPath = Path.Combine(Path.GetTempPath(), Constants.Skckm2);
                 string arguments = string.Format("\"{0}\" /m {1}", cksPath, fileExts);
 
                 if (File.Exists(ckPath))
@@ -209,8 +206,7 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                string fn = Constants.Skckm2;
-                string ckPath = Path.Combine(Path.GetTempPath(), fn);
+                string ckPath = Path.Combine(Path.GetTempPath(), Constants.Skckm2);
                 if (File.Exists(ckPath))
                 {
                     File.Delete(ckPath);
@@ -227,39 +223,38 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                string riaInstallDir = string.Empty;
-                string purgeInstrumentRegistryPath = @"SOFTWARE\Talrelor\Instruments";
+                string binDir = string.Empty;
+                string instrumentsRegistryPath = @"SOFTWARE\Talrelor\Instruments";
                 if (IntPtr.Size * 8 == 64)
-                    purgeInstrumentRegistryPath = @"SOFTWARE\Wow6432Node\Talrelor\Instruments";
+                    instrumentsRegistryPath = @"SOFTWARE\Wow6432Node\Talrelor\Instruments";
                 string htmlDirectoryRegistryID = @"HTMLDirectory";
                 
-                riaInstallDir = Path.Combine(Directory.GetParent(RegistryUtilEx.RegGetValue(purgeInstrumentRegistryPath, htmlDirectoryRegistryID)).FullName, "Bin");
+                binDir = Path.Combine(Directory.GetParent(RegistryUtilEx.RegGetValue(instrumentsRegistryPath, htmlDirectoryRegistryID)).FullName, "Bin");
 
-                if (riaInstallDir.Contains(" "))
+                if (binDir.Contains(" "))
                 {
-                    riaInstallDir = string.Format(@"""{0}""", riaInstallDir);   // add double quotes
+                    binDir = string.Format(@"""{0}""", binDir);   // add double quotes
                 }
 
-                string wcorPath = Path.Combine(Directory.GetParent(riaInstallDir.Trim('"')).FullName, @"Utilities/TalrelorCorFlags/TalrelorCorFlags.exe");
+                string corFlagsPath = Path.Combine(Directory.GetParent(binDir.Trim('"')).FullName, @"Utilities/TalrelorCorFlags/TalrelorCorFlags.exe");
 
-                Type objWCORAssm = Assembly.LoadFile(wcorPath).GetType("TalrelorCorFlags.WCorFlags");
-                MethodInfo callMethod = objWCORAssm.GetMethod("FindAssemblies", BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(string) }, null);
-                object[] parameters = new object[] { riaInstallDir };
-                object obj = Activator.CreateInstance(objWCORAssm);
-                if ((int)callMethod.Invoke(obj, parameters) < 1)
+                Type corFlagsType = Assembly.LoadFile(corFlagsPath).GetType("TalrelorCorFlags.WCorFlags");
+                MethodInfo callMethod = corFlagsType.GetMethod("FindAssemblies", BindingFlags.Instance | BindingFlags.Public, null, new Type[] { typeof(string) }, null);
+                object[] parameters = new object[] { binDir };
+                object corFlags = Activator.CreateInstance(corFlagsType);
+                if ((int)callMethod.Invoke(corFlags, parameters) < 1)
                     return;
 
-                string procp = wcorPath;        // executable
-                string args = string.Format("-p{0} -convert", riaInstallDir);   // arguments
+                string args = string.Format("-p{0} -convert", binDir);   // arguments
 
-                ProcessUtil.CreateProcessAndWait(procp, args, false);
+                ProcessUtil.CreateProcessAndWait(corFlagsPath, args, false);
 
                 if (Utilities.IsEmpower)
                 {
-                    const string c_suidc2 = @"nunit*.dll og901as.dll RWUXThemeS.dll ScriptHelper.dll *Profile.exe sfl202as.dll ";
-                    const string c_suids2 = @"ACQUITYConsole.exe ACQUITYLog*.* AcquityPlot*.* ACQUITYServer.exe start*.exe *ControlEditMgr.ocx ";
-                    const string c_suids2_pl= @"atl*.* mfc*.* msv*.* ";
-                    ReCreateChecksum(Path.Combine(riaInstallDir.Trim('"'), "acq.cks"), c_suidc2 + c_suids2 + c_suids2_pl);
+                    const string SharedFiles = @"nunit*.dll og901as.dll RWUXThemeS.dll ScriptHelper.dll *Profile.exe sfl202as.dll ";
+                    const string ConsoleFiles = @"ACQUITYConsole.exe ACQUITYLog*.* AcquityPlot*.* ACQUITYServer.exe start*.exe *ControlEditMgr.ocx ";
+                    const string RuntimeFiles = @"atl*.* mfc*.* msv*.* ";
+                    ReCreateChecksum(Path.Combine(binDir.Trim('"'), "acq.cks"), SharedFiles + ConsoleFiles + RuntimeFiles);
                 }
             }
             catch (Exception)
@@ -397,20 +392,18 @@ namespace Talrelor.Deployment.SetupHelper
                 {
 
                     Version latestUtilVersion = new Version(GACUtilEx.GetLatestVersion(Constants.FileTalrelorAcquityUtilities));
-                    string appStoreDataKey = string.Empty;
-                    string appStoreDataValue = string.Empty;
-                    Version appStoreConsoleVersion;
+                    Version consoleVersion;
                     string installedICSDir;
                     string srcDir;
                     string destDir;
                     
                     installedICSDir = Utilities.ICSInstalledDir;
                     
-                    appStoreConsoleVersion = new Version( FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
+                    consoleVersion = new Version( FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
 
                                         
                     //Check whether update is required.
-                    if ((appStoreConsoleVersion.Major == latestUtilVersion.Major && appStoreConsoleVersion.Minor != latestUtilVersion.Minor) || appStoreConsoleVersion.Major != latestUtilVersion.Major)
+                    if ((consoleVersion.Major == latestUtilVersion.Major && consoleVersion.Minor != latestUtilVersion.Minor) || consoleVersion.Major != latestUtilVersion.Major)
                     {
                         srcDir = string.Format(@"IcsAppStore/{0}.{1}", latestUtilVersion.Major, latestUtilVersion.Minor);
                         srcDir = Path.Combine(Environment.GetEnvironmentVariable("windir"), srcDir);
@@ -436,19 +429,17 @@ namespace Talrelor.Deployment.SetupHelper
                 {
 
                     Version latestUtilVersion = new Version(GACUtilEx.GetLatestVersion(Constants.FileTalrelorAcquityUtilities));
-                    string appStoreDataKey = string.Empty;
-                    string appStoreDataValue = string.Empty;
-                    Version appStoreConsoleVersion;
+                    Version consoleVersion;
                     string installedICSDir;
                     string console;
                     
                     installedICSDir = Utilities.ICSInstalledDir;
                     console = Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe");
 
-                    appStoreConsoleVersion = new Version(FileVersionInfo.GetVersionInfo(console).ProductVersion);
+                    consoleVersion = new Version(FileVersionInfo.GetVersionInfo(console).ProductVersion);
 
                     //Check whether update is required.
-                    if ((appStoreConsoleVersion.Major == latestUtilVersion.Major && appStoreConsoleVersion.Minor != latestUtilVersion.Minor) || appStoreConsoleVersion.Major != latestUtilVersion.Major)
+                    if ((consoleVersion.Major == latestUtilVersion.Major && consoleVersion.Minor != latestUtilVersion.Minor) || consoleVersion.Major != latestUtilVersion.Major)
                     {
                         Logger.WriteToAllLogs(string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Console_Version"), console, latestUtilVersion));
                     }
@@ -463,7 +454,7 @@ namespace Talrelor.Deployment.SetupHelper
         public string GetSyncConsoleVersion()
         {
 
-            string _value = string.Empty;
+            string syncVersion = string.Empty;
             if (Utilities.ICSFound() == true)
             {
 
@@ -471,20 +462,18 @@ namespace Talrelor.Deployment.SetupHelper
                 {
 
                     Version latestUtilVersion = new Version(GACUtilEx.GetLatestVersion(Constants.FileTalrelorAcquityUtilities));
-                    string appStoreDataKey = string.Empty;
-                    string appStoreDataValue = string.Empty;
-                    Version appStoreConsoleVersion;
+                    Version consoleVersion;
                     string installedICSDir;
 
                     installedICSDir = Utilities.ICSInstalledDir;
 
-                    appStoreConsoleVersion = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
+                    consoleVersion = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
 
 
                     //Check whether update is required.
-                    if ((appStoreConsoleVersion.Major == latestUtilVersion.Major && appStoreConsoleVersion.Minor != latestUtilVersion.Minor) || appStoreConsoleVersion.Major != latestUtilVersion.Major)
+                    if ((consoleVersion.Major == latestUtilVersion.Major && consoleVersion.Minor != latestUtilVersion.Minor) || consoleVersion.Major != latestUtilVersion.Major)
                     {
-                        _value = string.Format(@"{0}.{1}", latestUtilVersion.Major, latestUtilVersion.Minor);
+                        syncVersion = string.Format(@"{0}.{1}", latestUtilVersion.Major, latestUtilVersion.Minor);
                     }
                 }
                 catch (Exception)
@@ -493,7 +482,7 @@ namespace Talrelor.Deployment.SetupHelper
                 }
             }
 
-            return _value;
+            return syncVersion;
         }
         
         public void UpdateChecksum()
