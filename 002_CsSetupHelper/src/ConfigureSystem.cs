@@ -28,8 +28,8 @@ namespace Talrelor.Deployment.SetupHelper
 
             Logger.OpenLogFile();
             LogHandler.Log("========  Companion Started. ========", true);
-            Setup potableDesignerSetup = new Setup();
-            potableDesignerSetup.OpenChecksum();
+            Setup setup = new Setup();
+            setup.OpenChecksum();
 
             bool isAnyICSInstalled = Utilities.IsAnyICSInstalled();
 
@@ -70,7 +70,7 @@ namespace Talrelor.Deployment.SetupHelper
             if(isAnyICSInstalled)
             {
                 LogHandler.Log("Start: Set Firewall", true);
-                potableDesignerSetup.ConfigWindowsFirewallException(true);
+                setup.ConfigWindowsFirewallException(true);
                 LogHandler.Log("End: Set Firewall", true);
             }
 
@@ -79,7 +79,7 @@ namespace Talrelor.Deployment.SetupHelper
                 /* Update Acquity Component XML */
                 LogHandler.Log("Start: Updated AcquityComponents.xml.", true);
                 string filename = string.Format("{0}/Bin/AcquityComponents.xml", Utilities.ICSInstallDir);
-                potableDesignerSetup.UpdateComponentVersionEx(filename);
+                setup.UpdateComponentVersionEx(filename);
                 LogHandler.Log("End: Updated AcquityComponents.xml.", true);
 
                 /* Update modules configuration */
@@ -348,7 +348,7 @@ namespace Talrelor.Deployment.SetupHelper
             if (isAnyICSInstalled)
             {
                 LogHandler.Log("Start: Fix ICS Setup registry keys", true);
-                potableDesignerSetup.FixICSSetupRegistryKeys();
+                setup.FixICSSetupRegistryKeys();
                 LogHandler.Log("End: Fix ICS Setup registry keys", true);
             }
 
@@ -360,7 +360,7 @@ namespace Talrelor.Deployment.SetupHelper
             }
 
             LogHandler.Log("Start: Fix COM registry keys", true);
-            potableDesignerSetup.FixICSCOMRegistryKeys();
+            setup.FixICSCOMRegistryKeys();
             LogHandler.Log("End: Fix COM registry keys", true);
 
             if (Utilities.Is64BitOperatingSystem & isAnyICSInstalled)
@@ -378,7 +378,7 @@ namespace Talrelor.Deployment.SetupHelper
             if (isAnyICSInstalled  || Utilities.IsMassLynx())
             {
                 LogHandler.Log("Start: Sync Console", true);
-                potableDesignerSetup.SyncConsole();
+                setup.SyncConsole();
                 LogHandler.Log("End: Sync Console", true);
             }
 
@@ -394,7 +394,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                     string chksFile = Path.Combine(Utilities.ICSInstallDir, @"Bin/cmn.cks");
                     string searchPattern = "InstrIDL*.*";
-                    potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
+                    setup.ReCreateChecksum(chksFile, searchPattern);
                     string folderName = Path.Combine(Utilities.ICSInstallDir, "Bin");
 
                     string shellBatFile = Path.Combine(Directory.GetParent(empowerBinDir).FullName,
@@ -409,8 +409,7 @@ namespace Talrelor.Deployment.SetupHelper
                 
                     LogHandler.Log("Start: update checksum files", true);
 
-                    string commandLine = string.Empty;
-                    commandLine = "/r";
+                    string commandLine = "/r";
                     ProcessUtil.CreateProcessAndWait(Path.Combine(Utilities.GetConfigureICSx64OSDir(),
                         "ConfigureICSx64OS.exe"), commandLine);
 
@@ -426,7 +425,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                     chksFile = Path.Combine(Utilities.ICSInstallDir, "HTML/dir.cks");
                     string searchPattern = "*.*";
-                    potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
+                    setup.ReCreateChecksum(chksFile, searchPattern);
 
                     Utilities.UpdateChecksumShell();
 
@@ -440,14 +439,14 @@ namespace Talrelor.Deployment.SetupHelper
 
                 string chksFile = Path.Combine(Utilities.ICSInstallDir, @"Bin/cmn.cks");
                 string searchPattern = "InstrIDL*.*";
-                potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
-                potableDesignerSetup.AddChecksumEntry("Common", "Infra",
+                setup.ReCreateChecksum(chksFile, searchPattern);
+                setup.AddChecksumEntry("Common", "Infra",
                     Path.Combine(Utilities.ICSInstallDir, @"Bin"), "cmn.cks", true);
 
                 searchPattern = "*.exe *.dll";
                 chksFile = Path.Combine(Utilities.ICSInstallDir, @"dir.cks");
-                potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
-                potableDesignerSetup.AddChecksumEntry("Common", "Infra",
+                setup.ReCreateChecksum(chksFile, searchPattern);
+                setup.AddChecksumEntry("Common", "Infra",
                     Utilities.ICSInstallDir, "dir.cks", true);
 
                 LogHandler.Log("End: update checksum files", true);
@@ -457,7 +456,7 @@ namespace Talrelor.Deployment.SetupHelper
             if (checksum && Utilities.IsEmpower)
             {
                 LogHandler.Log("Start: Create Common Checksum", true);
-                potableDesignerSetup.CreateCommonChecksum(isAnyICSInstalled);
+                setup.CreateCommonChecksum(isAnyICSInstalled);
                 LogHandler.Log("End: Create Common Checksum", true);
             }
 
@@ -488,15 +487,12 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 if (checksum && Utilities.IsEmpower)
                 {
-                    string sqd = Constants.PRODUCT_CODE_QDA;
-                    string msn = Constants.PRODUCT_CODE_SQD2;
-                    if (Utilities.IsICSInstalled(sqd) && Utilities.IsICSInstalled(msn))
+                    if (Utilities.IsICSInstalled(Constants.PRODUCT_CODE_QDA) && Utilities.IsICSInstalled(Constants.PRODUCT_CODE_SQD2))
                     {
                         string searchPattern = "*.*";
-                        string chksFile = "";
-                        chksFile = Path.Combine(Utilities.ICSInstalledDir,
+                        string chksFile = Path.Combine(Utilities.ICSInstalledDir,
                             "Mass Spec/MassLynx/VxWorks/acq-md.cks");
-                        potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
+                        setup.ReCreateChecksum(chksFile, searchPattern);
                     }
                 }
             }
@@ -518,7 +514,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             /* Re create cks */
                             string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/en/dir.cks");
-                            potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
+                            setup.ReCreateChecksum(chksFile, searchPattern);
                         }
 
                         if (!File.Exists(Path.Combine(Utilities.ICSInstalledDir,
@@ -526,7 +522,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             /* Re create cks */
                             string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ja/dir.cks");
-                            potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
+                            setup.ReCreateChecksum(chksFile, searchPattern);
                         }
 
                         if (!File.Exists(Path.Combine(Utilities.ICSInstalledDir,
@@ -534,7 +530,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             /* Re create cks */
                             string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/ko/dir.cks");
-                            potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
+                            setup.ReCreateChecksum(chksFile, searchPattern);
                         }
 
                         if (!File.Exists(Path.Combine(Utilities.ICSInstalledDir,
@@ -542,7 +538,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             /* Re create cks */
                             string chksFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/zh-CHS/dir.cks");
-                            potableDesignerSetup.ReCreateChecksum(chksFile, searchPattern);
+                            setup.ReCreateChecksum(chksFile, searchPattern);
                         }
                     }
                 }
@@ -627,7 +623,7 @@ namespace Talrelor.Deployment.SetupHelper
                     if (!File.Exists(chksFile))
                     {
                         /* Will generate one only if not generated previously */
-                        potableDesignerSetup.ReCreateChecksum(chksFile, "*.*");
+                        setup.ReCreateChecksum(chksFile, "*.*");
                     }
                 }
                 catch (Exception exp)
@@ -826,7 +822,7 @@ namespace Talrelor.Deployment.SetupHelper
             
             Cleanup.DeleteLeftoverRegistryKeys();
 
-            potableDesignerSetup.CloseChecksum();
+            setup.CloseChecksum();
             LogHandler.Log("========  Companion Ended. ========", true);
             LogHandler.Log("========================================================", false);
             Logger.CloseLogFile();

@@ -13,12 +13,11 @@ namespace Talrelor.Deployment.SetupHelper
         /// <param name="svcName"></param>
         public static void StartService(string svcName)
         {
-            String svcNameLocal = svcName;
             try
             {
             foreach (ServiceController sc in ServiceController.GetServices())
             {
-                if ((sc.ServiceName.ToUpper() == svcNameLocal.ToUpper()) && (sc.Status != ServiceControllerStatus.Running))
+                if ((sc.ServiceName.ToUpper() == svcName.ToUpper()) && (sc.Status != ServiceControllerStatus.Running))
                 {
                     sc.Start();
                         sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 30));
@@ -57,9 +56,9 @@ namespace Talrelor.Deployment.SetupHelper
 
                 if (sc.Status != ServiceControllerStatus.Stopped)
                 {
-                    String zProcessPath = "NET";
-                    String zArgument = String.Format("STOP \"{0}\"", (svcName ?? string.Empty).Replace("\"", string.Empty));
-                    ProcessUtil.CreateProcessEx(zProcessPath, zArgument, true);
+                    String processPath = "NET";
+                    String argument = String.Format("STOP \"{0}\"", (svcName ?? string.Empty).Replace("\"", string.Empty));
+                    ProcessUtil.CreateProcessEx(processPath, argument, true);
                 }
             }
             catch (Exception ex)
@@ -88,12 +87,11 @@ namespace Talrelor.Deployment.SetupHelper
         public static bool FindService(string svcName)
         {
             bool ret = false;
-            String svcNameLocal = svcName;
             try
             {
                 foreach (ServiceController sc in ServiceController.GetServices())
                 {
-                    if ((sc.ServiceName.ToUpper() == svcNameLocal.ToUpper()))
+                    if ((sc.ServiceName.ToUpper() == svcName.ToUpper()))
                     {
                         ret = true; // Found it
                     }
@@ -117,23 +115,23 @@ namespace Talrelor.Deployment.SetupHelper
                 }
 
                 string quotedName = (svcName ?? string.Empty).Replace("\"", string.Empty);
-                String zProcessPath = "SC";
-                String zArgument = String.Format("CONFIG \"{0}\" start= auto", quotedName); 
+                String processPath = "SC";
+                String argument = String.Format("CONFIG \"{0}\" start= auto", quotedName); 
                 if (!enable)
                 {
-                    zArgument = String.Format("CONFIG \"{0}\" start= disabled", quotedName); 
+                    argument = String.Format("CONFIG \"{0}\" start= disabled", quotedName); 
                 }
 
-                ProcessUtil.CreateProcessEx(zProcessPath, zArgument, true);
+                ProcessUtil.CreateProcessEx(processPath, argument, true);
 
                 if (enable)
                 {
                     StartService(svcName);
                 }
             }
-            catch (Exception privException)
+            catch (Exception ex)
             {
-                Logger.WriteToErrorLog(privException.Message);
+                Logger.WriteToErrorLog(ex.Message);
             }
         }
     }

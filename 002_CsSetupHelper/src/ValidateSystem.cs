@@ -26,9 +26,7 @@ namespace Talrelor.Deployment.SetupHelper
 
             Utilities.InitializeResources();
 
-            Hashtable talrelorComponentMap = new Hashtable();
-                                    
-            talrelorComponentMap = GACUtilEx.GetTalrelorAssembliesFromGac();
+            Hashtable talrelorComponentMap = GACUtilEx.GetTalrelorAssembliesFromGac();
 
             FileUtil.ValidateMachineConfig(Setup.PopulateAssemblyList());
                         
@@ -36,10 +34,10 @@ namespace Talrelor.Deployment.SetupHelper
             FileUtil.ValidateInstrumentConfigVersion(talrelorComponentMap);
             FileUtil.ValidateComponentVersionEx(talrelorComponentMap);
 
-            string wcSrvExePath = Path.Combine(Utilities.ICSInstallDir, string.Format(@"Bin/{0}", Constants.TalrelorConsoleClientExe));
+            string consoleClientExePath = Path.Combine(Utilities.ICSInstallDir, string.Format(@"Bin/{0}", Constants.TalrelorConsoleClientExe));
             
             // Validate the console components only when the console client is installed
-            if (File.Exists(wcSrvExePath))
+            if (File.Exists(consoleClientExePath))
             {
                 FileUtil.ValidateConsoleComponentVersion(talrelorComponentMap, Constants.ConsoleComponentsXml);
                 FileUtil.ValidateInstrumentConfigVersionEx(talrelorComponentMap, Constants.ConsoleComponentsXml);
@@ -160,10 +158,10 @@ namespace Talrelor.Deployment.SetupHelper
                 {
                     if (Utilities.IsAnyICSInstalled() || Utilities.IsMassLynx())
                     {
-                        string iclIdlName = Path.Combine(Utilities.ICSInstalledDir, "InstrIDL.dll");
-                        string iclIdlName2 = Path.Combine(Utilities.ICSInstalledDir, @"Bin/InstrIDL.dll");
+                        string instrIdlFile = Path.Combine(Utilities.ICSInstalledDir, "InstrIDL.dll");
+                        string binInstrIdlFile = Path.Combine(Utilities.ICSInstalledDir, @"Bin/InstrIDL.dll");
 
-                        if (File.Exists(iclIdlName) || File.Exists(iclIdlName2))
+                        if (File.Exists(instrIdlFile) || File.Exists(binInstrIdlFile))
                         {
                             Logger.WriteToAllLogs(string.Format(Program.ResourceManager.GetString("ICI_Error_Shared_Not_Registered"), @"Interface\{11CB0046-D77D-4A82-B1AB-F2A19D7770C3}"));
                         }
