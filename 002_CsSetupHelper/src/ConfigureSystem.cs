@@ -806,7 +806,7 @@ namespace Talrelor.Deployment.SetupHelper
                     if (!version.Equals("7.0.3471.902"))
                     {
                         LogHandler.Log("Start: Register Toolkit", true);
-                        Utilities.ReRegiterEmpowerToolKit();
+                        Utilities.ReRegisterEmpowerToolKit();
                         LogHandler.Log("End: Register Toolkit", true);
                     }
                 }

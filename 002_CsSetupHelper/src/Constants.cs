@@ -20,7 +20,7 @@ namespace Talrelor.Deployment.SetupHelper
         internal static readonly string HkcrInstallerProduct = @"Installer\Products";
         internal static readonly string StrInstallerComments = "Comments";
         internal static readonly string StrTalrelor = "TALRELOR";
-        internal static readonly string StrThewaters = "THE TALRELOR";
+        internal static readonly string StrTheTalrelor = "THE TALRELOR";
         internal static readonly string FileChecksumshellbat = "ChecksumShell.bat";
         internal static readonly string RegNameHelperPath = "HelperPath";
         internal static readonly string DomainProfile =

@@ -60,8 +60,8 @@ namespace Talrelor.Deployment.SetupHelper
 
                 //Update MediaLabel
                 XmlNode mediaLabel = xmlDoc.SelectSingleNode(@"//MediaLabel");
-                string producVersion = string.Format("ACQUITY {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
-                xmlDoc.SelectSingleNode("//MediaLabel").InnerText = producVersion;
+                string productVersion = string.Format("ACQUITY {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
+                xmlDoc.SelectSingleNode("//MediaLabel").InnerText = productVersion;
 
                 xmlDoc.Save(xmlFile);
             }
@@ -218,8 +218,8 @@ namespace Talrelor.Deployment.SetupHelper
                     {
                         //Update MediaLabel
                         XmlNode mediaLabel = xmlDoc.SelectSingleNode(@"//MediaLabel");
-                        string producVersion = string.Format("ACQUITY {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
-                        xmlDoc.SelectSingleNode("//MediaLabel").InnerText = producVersion;
+                        string productVersion = string.Format("ACQUITY {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
+                        xmlDoc.SelectSingleNode("//MediaLabel").InnerText = productVersion;
                     }
                 }
                 catch (Exception ex)
@@ -234,8 +234,8 @@ namespace Talrelor.Deployment.SetupHelper
                     {
                         //Update VersionString
                         XmlNode versioString = xmlDoc.SelectSingleNode(@"//VersionString");
-                        string producVersion = consoleVersion.ProductVersion;
-                        xmlDoc.SelectSingleNode("//VersionString").InnerText = producVersion;
+                        string productVersion = consoleVersion.ProductVersion;
+                        xmlDoc.SelectSingleNode("//VersionString").InnerText = productVersion;
                     }
                 }
                 catch (Exception ex)
@@ -392,11 +392,11 @@ namespace Talrelor.Deployment.SetupHelper
                     {
                         //Update MediaLabel
                         XmlNode mediaLabel = xmlDoc.SelectSingleNode(@"//MediaLabel");
-                        string producVersion = string.Format("Console {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
+                        string productVersion = string.Format("Console {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
                         XmlNode mediaLabelNode = xmlDoc.SelectSingleNode("//MediaLabel");
                         if (mediaLabelNode != null)
                         {
-                            mediaLabelNode.InnerText = producVersion;
+                            mediaLabelNode.InnerText = productVersion;
                         }
                     }
                 }
@@ -412,8 +412,8 @@ namespace Talrelor.Deployment.SetupHelper
                     {
                         //Update VersionString
                         XmlNode versioString = xmlDoc.SelectSingleNode(@"//VersionString");
-                        string producVersion = consoleVersion.ProductVersion;
-                        xmlDoc.SelectSingleNode("//VersionString").InnerText = producVersion;
+                        string productVersion = consoleVersion.ProductVersion;
+                        xmlDoc.SelectSingleNode("//VersionString").InnerText = productVersion;
                     }
                 }
                 catch (Exception ex)

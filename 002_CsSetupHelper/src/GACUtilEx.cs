@@ -31,7 +31,7 @@ namespace Talrelor.Deployment.SetupHelper
         private const string TALRELOR_UTILITY = "Talrelor.ACQUITY.Utilities";
 
         // Public key token of the Talrelor assemblies
-        private const string WAT_ASSEMBLY_HASH = "6c13fd0b3604de03";
+        private const string TALRELOR_PUBLIC_KEY_TOKEN = "6c13fd0b3604de03";
 
         // Folder marker of the renamed pseudo assemblies
         private const string PSEUDO_PATH = "pseudo";
@@ -423,7 +423,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                     string extension = Path.GetExtension(file);
 
-                    if ((extension != null) && (file.Contains(WAT_ASSEMBLY_HASH) && (extension.ToLower() == ".dll")))
+                    if ((extension != null) && (file.Contains(TALRELOR_PUBLIC_KEY_TOKEN) && (extension.ToLower() == ".dll")))
                     {
                         currentVersion = Assembly.ReflectionOnlyLoadFrom(file).GetName().Version;
 
@@ -487,7 +487,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                     string extension = Path.GetExtension(file);
 
-                    if ((extension != null) && (file.Contains(WAT_ASSEMBLY_HASH) && (extension.ToLower() == ".dll")))
+                    if ((extension != null) && (file.Contains(TALRELOR_PUBLIC_KEY_TOKEN) && (extension.ToLower() == ".dll")))
                     {
                         int cultureId = Assembly.ReflectionOnlyLoadFrom(file).GetName().CultureInfo.LCID;
 
@@ -549,7 +549,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                     string extension = Path.GetExtension(file);
 
-                    if ((extension != null) && (file.Contains(WAT_ASSEMBLY_HASH) && (extension.ToLower() == ".dll")))
+                    if ((extension != null) && (file.Contains(TALRELOR_PUBLIC_KEY_TOKEN) && (extension.ToLower() == ".dll")))
                     {
                         AppDomain newDomain = AppDomain.CreateDomain("PseudoAppDomain");
                         newDomain.SetData("assembly", file);
@@ -603,7 +603,7 @@ namespace Talrelor.Deployment.SetupHelper
                     //getiing the filename
                     string fileName = Path.GetFileName(file);
 
-                    if (file.Contains(WAT_ASSEMBLY_HASH) && file.Contains(PSEUDO_PATH) && fileName != null)
+                    if (file.Contains(TALRELOR_PUBLIC_KEY_TOKEN) && file.Contains(PSEUDO_PATH) && fileName != null)
                     {
                         talrelorAssemblyList.Add(file);
                     }

@@ -328,7 +328,7 @@ namespace Talrelor.Deployment.SetupHelper
             
         public string VerFindProductVersion(string fileName)
         {
-            return Utilities.GetProudctVersion(fileName);
+            return Utilities.GetProductVersion(fileName);
         }
         
         public void RegDbSetMultiStringValue(string regKey, string valueName, string value)

@@ -436,7 +436,7 @@ namespace Talrelor.Deployment.SetupHelper
         /// </summary>
         /// <param name="file">The file.</param>
         /// <returns>The product version; empty when it cannot be read.</returns>
-        public static string GetProudctVersion(string file)
+        public static string GetProductVersion(string file)
         {
             try
             {
@@ -739,9 +739,9 @@ namespace Talrelor.Deployment.SetupHelper
                     using (RegistryKey productKey = Registry.ClassesRoot.OpenSubKey(Constants.HkcrInstallerProduct + @"\" + productKeyName, true))
                     {
                         string productName = productKey == null ? null : productKey.GetValue("ProductName") as string;
-                        if (productName != null && productName.ToUpper().StartsWith(Constants.StrThewaters))
+                        if (productName != null && productName.ToUpper().StartsWith(Constants.StrTheTalrelor))
                         {
-                            productKey.SetValue("ProductName", Constants.StrTalrelor + productName.Substring(Constants.StrThewaters.Length));
+                            productKey.SetValue("ProductName", Constants.StrTalrelor + productName.Substring(Constants.StrTheTalrelor.Length));
                         }
                     }
                 }
@@ -902,7 +902,7 @@ namespace Talrelor.Deployment.SetupHelper
         /// <summary>
         /// Registers the Empower toolkit libraries again.
         /// </summary>
-        public static void ReRegiterEmpowerToolKit()
+        public static void ReRegisterEmpowerToolKit()
         {
             try
             {
