@@ -18,8 +18,6 @@ namespace Talrelor.Deployment.SetupHelper
     {
         public static bool UpdateComponentVersion(string xmlFile)
         {
-            string machineConfig = string.Empty;
-
             try
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -59,7 +57,6 @@ namespace Talrelor.Deployment.SetupHelper
                 systemForm.SelectSingleNode("Version").InnerText = systemFormVersion.ToString();
 
                 //Update MediaLabel
-                XmlNode mediaLabel = xmlDoc.SelectSingleNode(@"//MediaLabel");
                 string productVersion = string.Format("ACQUITY {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
                 xmlDoc.SelectSingleNode("//MediaLabel").InnerText = productVersion;
 
@@ -74,7 +71,6 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool UpdateComponentVersionEx(string xmlFile)
         {
-            string machineConfig = string.Empty;
             Hashtable assemblyList = Setup.PopulateAssemblyList();
 
             try
@@ -217,7 +213,6 @@ namespace Talrelor.Deployment.SetupHelper
                     if (consoleVersion != null)
                     {
                         //Update MediaLabel
-                        XmlNode mediaLabel = xmlDoc.SelectSingleNode(@"//MediaLabel");
                         string productVersion = string.Format("ACQUITY {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
                         xmlDoc.SelectSingleNode("//MediaLabel").InnerText = productVersion;
                     }
@@ -233,7 +228,6 @@ namespace Talrelor.Deployment.SetupHelper
                     if (consoleVersion != null)
                     {
                         //Update VersionString
-                        XmlNode versioString = xmlDoc.SelectSingleNode(@"//VersionString");
                         string productVersion = consoleVersion.ProductVersion;
                         xmlDoc.SelectSingleNode("//VersionString").InnerText = productVersion;
                     }
@@ -271,7 +265,6 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static bool UpdateConsoleComponentVersion(Hashtable updatedList, string componentsXml)
         {
-            string machineConfig = string.Empty;
             string filePath = string.Format("{0}/Bin/{1}", Utilities.ICSInstallDir, componentsXml);
 
             try
@@ -391,7 +384,6 @@ namespace Talrelor.Deployment.SetupHelper
                     if (consoleVersion != null)
                     {
                         //Update MediaLabel
-                        XmlNode mediaLabel = xmlDoc.SelectSingleNode(@"//MediaLabel");
                         string productVersion = string.Format("Console {0}.{1}", consoleVersion.ProductMajorPart, consoleVersion.ProductMinorPart);
                         XmlNode mediaLabelNode = xmlDoc.SelectSingleNode("//MediaLabel");
                         if (mediaLabelNode != null)
@@ -411,7 +403,6 @@ namespace Talrelor.Deployment.SetupHelper
                     if (consoleVersion != null)
                     {
                         //Update VersionString
-                        XmlNode versioString = xmlDoc.SelectSingleNode(@"//VersionString");
                         string productVersion = consoleVersion.ProductVersion;
                         xmlDoc.SelectSingleNode("//VersionString").InnerText = productVersion;
                     }
@@ -534,10 +525,9 @@ namespace Talrelor.Deployment.SetupHelper
 
             try
             {
-                Hashtable assemblies = assemblyList;
-                foreach (string assemblyFullName in assemblies.Keys)
+                foreach (string assemblyFullName in assemblyList.Keys)
                 {
-                    string assemblyPath = assemblies[assemblyFullName].ToString();
+                    string assemblyPath = assemblyList[assemblyFullName].ToString();
                     string assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
                     //Load private config
@@ -651,10 +641,9 @@ namespace Talrelor.Deployment.SetupHelper
 
             try
             {
-                Hashtable assemblies = assemblyList;
-                foreach (string assemblyFullName in assemblies.Keys)
+                foreach (string assemblyFullName in assemblyList.Keys)
                 {
-                    string assemblyPath = assemblies[assemblyFullName].ToString();
+                    string assemblyPath = assemblyList[assemblyFullName].ToString();
                     string assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
                     //Load private config
@@ -763,12 +752,10 @@ namespace Talrelor.Deployment.SetupHelper
         public static void RemoveUnusedInMachineConfig(Hashtable assemblyList)
         {
             string assembly;
-            string machineConfig = string.Empty;
 
             try
             {
                 Configuration config = ConfigurationManager.OpenMachineConfiguration();
-                machineConfig = config.FilePath;
                 ConfigurationSection runtimeSection = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(config.FilePath)).Sections["runtime"];
 
                 File.SetAttributes(config.FilePath, FileAttributes.Normal);
@@ -818,14 +805,13 @@ namespace Talrelor.Deployment.SetupHelper
 
             try
             {
-                Hashtable assemblies = assemblyList;
                 machineConfig = Path.Combine(Utilities.GetDotNetInstallPath("4"), @"Config/machine.config");
 
                 if (File.Exists(machineConfig))
                 {
-                    foreach (string assemblyFullName in assemblies.Keys)
+                    foreach (string assemblyFullName in assemblyList.Keys)
                     {
-                        string assemblyPath = assemblies[assemblyFullName].ToString();
+                        string assemblyPath = assemblyList[assemblyFullName].ToString();
                         assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
                         File.SetAttributes(machineConfig, FileAttributes.Normal);
@@ -908,22 +894,17 @@ namespace Talrelor.Deployment.SetupHelper
 
         public static void ValidateMachineConfig(Hashtable assemblyList)
         {
-            string machineConfig = string.Empty;
-
             try
             {
-                Hashtable assemblies = assemblyList;
-
                 Configuration config = ConfigurationManager.OpenMachineConfiguration();
-		        machineConfig = config.FilePath;
 
 		        ConfigurationSection runtimeSection = ConfigurationManager.OpenMappedMachineConfiguration(new ConfigurationFileMap(config.FilePath)).Sections["runtime"];
 
 		        File.SetAttributes(config.FilePath, FileAttributes.Normal);
 
-		        foreach (string assemblyFullName in assemblies.Keys)
+		        foreach (string assemblyFullName in assemblyList.Keys)
 		        {
-                   string assemblyPath = assemblies[assemblyFullName].ToString();
+                   string assemblyPath = assemblyList[assemblyFullName].ToString();
 			       string assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
 			        if (!string.IsNullOrEmpty(assemblyPath) && assemblyPath != "0.0.0.0")
@@ -1419,10 +1400,10 @@ namespace Talrelor.Deployment.SetupHelper
                                 string format = instrumentNodeChild.Name;
                                 foreach (XmlNode moduleVersion in instrumentNodeChild.ChildNodes)
                                 {
-                                    XmlElement module = (XmlElement)moduleVersion["Module"];
+                                    XmlElement module = moduleVersion["Module"];
                                     if (module != null)
                                     {
-                                        XmlElement version = (XmlElement)moduleVersion["Version"];
+                                        XmlElement version = moduleVersion["Version"];
                                         if (version != null)
                                         {
                                             string moduleClient = module.InnerText;
@@ -1559,10 +1540,10 @@ namespace Talrelor.Deployment.SetupHelper
                                 string format = instrumentNodeChild.Name;
                                 foreach (XmlNode moduleVersion in instrumentNodeChild.ChildNodes)
                                 {
-                                    XmlElement module = (XmlElement)moduleVersion["Module"];
+                                    XmlElement module = moduleVersion["Module"];
                                     if (module != null)
                                     {
-                                        XmlElement version = (XmlElement)moduleVersion["Version"];
+                                        XmlElement version = moduleVersion["Version"];
                                         if (version != null)
                                         {
                                             string moduleClient = module.InnerText;
@@ -1892,10 +1873,10 @@ namespace Talrelor.Deployment.SetupHelper
                                 string format = instrumentNodeChild.Name;
                                 foreach (XmlNode moduleVersion in instrumentNodeChild.ChildNodes)
                                 {
-                                    XmlElement module = (XmlElement)moduleVersion["Module"];
+                                    XmlElement module = moduleVersion["Module"];
                                     if (module != null)
                                     {
-                                        XmlElement version = (XmlElement)moduleVersion["Version"];
+                                        XmlElement version = moduleVersion["Version"];
                                         if (version != null)
                                         {
                                             string moduleClient = module.InnerText;

@@ -205,8 +205,6 @@ namespace Talrelor.Deployment.SetupHelper
         /// <param name="gacPath">gacPath</param>
         public static void SearchGACRecursively(String gacPath)
         {
-            string[] folders = Directory.GetDirectories(gacPath);
-
             Version currentVersion = null;
 
             String[] files = Directory.GetFiles(gacPath);
@@ -242,8 +240,6 @@ namespace Talrelor.Deployment.SetupHelper
                 if ((new DirectoryInfo(gacPath).Name.ToUpper() == "TMP") ||
                     (new DirectoryInfo(gacPath).Name.ToUpper() == "TEMP"))
                     return;
-
-                String[] folders = Directory.GetDirectories(gacPath);
 
                 Version currentVersion = null;
 
@@ -301,8 +297,6 @@ namespace Talrelor.Deployment.SetupHelper
                     (new DirectoryInfo(gacPath).Name.ToUpper() == "TEMP"))
                     return;
 
-                String[] folders = Directory.GetDirectories(gacPath);
-
                 Version currentVersion = null;
 
 
@@ -358,8 +352,6 @@ namespace Talrelor.Deployment.SetupHelper
                     (new DirectoryInfo(gacPath).Name.ToUpper() == "TEMP"))
                     return;
 
-                String[] folders = Directory.GetDirectories(gacPath);
-
                 Version currentVersion = null;
                 //getting all the files in the directory
 
@@ -408,8 +400,6 @@ namespace Talrelor.Deployment.SetupHelper
                 if ((new DirectoryInfo(gacPath).Name.ToUpper() == "TMP") ||
                     (new DirectoryInfo(gacPath).Name.ToUpper() == "TEMP"))
                     return;
-
-                String[] folders = Directory.GetDirectories(gacPath);
 
                 Version currentVersion = null;
 
@@ -472,8 +462,6 @@ namespace Talrelor.Deployment.SetupHelper
                     (new DirectoryInfo(gacPath).Name.ToUpper() == "TEMP"))
                     return;
 
-                String[] folders = Directory.GetDirectories(gacPath);
-
                 Version currentVersion = null;
 
                 //getting all the files in the directory
@@ -535,8 +523,6 @@ namespace Talrelor.Deployment.SetupHelper
                     (new DirectoryInfo(gacPath).Name.ToUpper() == "TEMP"))
                     return;
 
-                String[] folders = Directory.GetDirectories(gacPath);
-
 
                 //getting all the files in the directory
 
@@ -590,8 +576,6 @@ namespace Talrelor.Deployment.SetupHelper
                 if ((new DirectoryInfo(gacPath).Name.ToUpper() == "TMP") ||
                     (new DirectoryInfo(gacPath).Name.ToUpper() == "TEMP"))
                     return;
-
-                String[] folders = Directory.GetDirectories(gacPath);
 
 
                 //getting all the files in the directory
