@@ -444,7 +444,7 @@ namespace Talrelor.Deployment.SetupHelper
 
             try
             {
-                string assemblyPath = GACUtilEx.GetLatestVersion(string.Format("{0}.DLL", assembly));
+                string assemblyVersion = GACUtilEx.GetLatestVersion(string.Format("{0}.DLL", assembly));
 
                 //Logic code to open machine.config
                 Configuration config = ConfigurationManager.OpenMachineConfiguration();
@@ -464,7 +464,7 @@ namespace Talrelor.Deployment.SetupHelper
                 if (parentNode != null)
                 {
                     Version prevVersion = new Version(parentNode.LastChild.Attributes["newVersion"].Value);
-                    Version newVersion = new Version(assemblyPath);
+                    Version newVersion = new Version(assemblyVersion);
 
                     if (newVersion.CompareTo(prevVersion) != 0)
                     {
@@ -476,9 +476,9 @@ namespace Talrelor.Deployment.SetupHelper
                     }
                 }
 
-                else if (!string.IsNullOrEmpty(assemblyPath))
+                else if (!string.IsNullOrEmpty(assemblyVersion))
                 {
-                    Version newVersion = new Version(assemblyPath);
+                    Version newVersion = new Version(assemblyVersion);
                     string oldVersion = string.Format("1.0.0.0-{0:S}", newVersion.ToString());
 
                     XmlElement dependentAssembly = xmlDoc.CreateElement("dependentAssembly", @"urn:schemas-microsoft-com:asm.v1");
@@ -527,7 +527,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 foreach (string assemblyFullName in assemblyList.Keys)
                 {
-                    string assemblyPath = assemblyList[assemblyFullName].ToString();
+                    string assemblyVersion = assemblyList[assemblyFullName].ToString();
                     string assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
                     //Load private config
@@ -549,7 +549,7 @@ namespace Talrelor.Deployment.SetupHelper
                     if (parentNode != null)
                     {
                         Version prevVersion = new Version(parentNode.LastChild.Attributes["newVersion"].Value);
-                        Version newVersion = new Version(assemblyPath);
+                        Version newVersion = new Version(assemblyVersion);
 
                         if (newVersion.CompareTo(prevVersion) != 0)
                         {
@@ -561,9 +561,9 @@ namespace Talrelor.Deployment.SetupHelper
                         }
                     }
 
-                    else if (!string.IsNullOrEmpty(assemblyPath))
+                    else if (!string.IsNullOrEmpty(assemblyVersion))
                     {
-                        Version newVersion = new Version(assemblyPath);
+                        Version newVersion = new Version(assemblyVersion);
 
                         string oldVersion = string.Format("1.0.0.0-{0:S}", newVersion.ToString());
 
@@ -643,7 +643,7 @@ namespace Talrelor.Deployment.SetupHelper
             {
                 foreach (string assemblyFullName in assemblyList.Keys)
                 {
-                    string assemblyPath = assemblyList[assemblyFullName].ToString();
+                    string assemblyVersion = assemblyList[assemblyFullName].ToString();
                     string assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
                     //Load private config
@@ -665,7 +665,7 @@ namespace Talrelor.Deployment.SetupHelper
                     if (parentNode != null)
                     {
                         Version prevVersion = new Version(parentNode.LastChild.Attributes["newVersion"].Value);
-                        Version newVersion = new Version(assemblyPath);
+                        Version newVersion = new Version(assemblyVersion);
 
                         if (newVersion.CompareTo(prevVersion) != 0)
                         {
@@ -677,9 +677,9 @@ namespace Talrelor.Deployment.SetupHelper
                         }
                     }
 
-                    else if (!string.IsNullOrEmpty(assemblyPath))
+                    else if (!string.IsNullOrEmpty(assemblyVersion))
                     {
-                        Version newVersion = new Version(assemblyPath);
+                        Version newVersion = new Version(assemblyVersion);
 
                         string oldVersion = string.Format("0.0.0.0-{0:S}", newVersion.ToString());
                         XmlElement dependentAssembly = xmlDoc.CreateElement("dependentAssembly", @"urn:schemas-microsoft-com:asm.v1");
@@ -811,7 +811,7 @@ namespace Talrelor.Deployment.SetupHelper
                 {
                     foreach (string assemblyFullName in assemblyList.Keys)
                     {
-                        string assemblyPath = assemblyList[assemblyFullName].ToString();
+                        string assemblyVersion = assemblyList[assemblyFullName].ToString();
                         assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
                         File.SetAttributes(machineConfig, FileAttributes.Normal);
@@ -829,7 +829,7 @@ namespace Talrelor.Deployment.SetupHelper
                             if (parentNode.LastChild.Attributes != null)
                             {
                                 Version prevVersion = new Version(parentNode.LastChild.Attributes["newVersion"].Value);
-                                Version newVersion = new Version(assemblyPath);
+                                Version newVersion = new Version(assemblyVersion);
 
                                 if (newVersion.CompareTo(prevVersion) != 0)
                                 {
@@ -841,9 +841,9 @@ namespace Talrelor.Deployment.SetupHelper
                                 }
                             }
                         }
-                        else if (!string.IsNullOrEmpty(assemblyPath))
+                        else if (!string.IsNullOrEmpty(assemblyVersion))
                         {
-                            Version newVersion = new Version(assemblyPath);
+                            Version newVersion = new Version(assemblyVersion);
 
                             string oldVer = string.Format("1.0.0.0-{0:S}", newVersion);
                             XmlElement dependentAssembly = xmlDoc.CreateElement("dependentAssembly", @"urn:schemas-microsoft-com:asm.v1");
@@ -904,10 +904,10 @@ namespace Talrelor.Deployment.SetupHelper
 
 		        foreach (string assemblyFullName in assemblyList.Keys)
 		        {
-                   string assemblyPath = assemblyList[assemblyFullName].ToString();
+                   string assemblyVersion = assemblyList[assemblyFullName].ToString();
 			       string assembly = Path.GetFileNameWithoutExtension(assemblyFullName);
 
-			        if (!string.IsNullOrEmpty(assemblyPath) && assemblyPath != "0.0.0.0")
+			        if (!string.IsNullOrEmpty(assemblyVersion) && assemblyVersion != "0.0.0.0")
 			        {
 				        XmlDocument xmlDoc = new XmlDocument();
 				        xmlDoc.Load(config.FilePath);
@@ -923,7 +923,7 @@ namespace Talrelor.Deployment.SetupHelper
                             if (parentNode.LastChild.Attributes != null)
                             {
                                 Version prevVersion = new Version(parentNode.LastChild.Attributes["newVersion"].Value);
-                                Version newVersion = new Version(assemblyPath);
+                                Version newVersion = new Version(assemblyVersion);
 
                                 if (newVersion.CompareTo(prevVersion) != 0)
                                 {
@@ -934,14 +934,14 @@ namespace Talrelor.Deployment.SetupHelper
                             }
                             else
                             {
-                                string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly, assemblyPath);
+                                string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly, assemblyVersion);
                                 Logger.WriteToAllLogs(logMessage);
                                 Logger.WriteToErrorLog(logMessage);
                             }
 				        }
                         else
 				        {
-                            string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly, assemblyPath);
+                            string logMessage = string.Format(Program.ResourceManager.GetString("ICI_Error_Missing_Assembly_Redirection_For"), assembly, assemblyVersion);
                             Logger.WriteToAllLogs(logMessage);
                             Logger.WriteToErrorLog(logMessage);
                         }
@@ -1236,9 +1236,9 @@ namespace Talrelor.Deployment.SetupHelper
                     {
                         foreach (XmlNode instrumentNodeChild in instrumentNode.ChildNodes)
                         {
-                            string format = instrumentNodeChild.Name;
+                            string instrumentName = instrumentNodeChild.Name;
 
-                            XmlNode nodeModule = xmlDoc.SelectSingleNode(string.Format(@"//InstrumentConfig/{0}/Client/Module", format));
+                            XmlNode nodeModule = xmlDoc.SelectSingleNode(string.Format(@"//InstrumentConfig/{0}/Client/Module", instrumentName));
 
                             if (nodeModule != null)
                             {
@@ -1246,7 +1246,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                                 if (!string.IsNullOrEmpty(module))
                                 {
-                                    XmlNode nodeLib = xmlDoc.SelectSingleNode(string.Format(@"//InstrumentConfig/{0}/Client/ControlPanel", format));
+                                    XmlNode nodeLib = xmlDoc.SelectSingleNode(string.Format(@"//InstrumentConfig/{0}/Client/ControlPanel", instrumentName));
 
                                     if (nodeLib != null)
                                     {
@@ -1397,7 +1397,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             foreach (XmlNode instrumentNodeChild in instrumentNode.ChildNodes)
                             {
-                                string format = instrumentNodeChild.Name;
+                                string instrumentName = instrumentNodeChild.Name;
                                 foreach (XmlNode moduleVersion in instrumentNodeChild.ChildNodes)
                                 {
                                     XmlElement module = moduleVersion["Module"];
@@ -1437,7 +1437,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                                             if (versionClient.CompareTo(assemblyVersionClient) != 0)
                                             {
-                                                Logger.WriteToAllLogsEx(string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Config_Components"), string.Format("{0}: {1}", format, clientAssemblyFullName)));
+                                                Logger.WriteToAllLogsEx(string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Config_Components"), string.Format("{0}: {1}", instrumentName, clientAssemblyFullName)));
                                             }
                                         }
                                     }
@@ -1537,7 +1537,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             foreach (XmlNode instrumentNodeChild in instrumentNode.ChildNodes)
                             {
-                                string format = instrumentNodeChild.Name;
+                                string instrumentName = instrumentNodeChild.Name;
                                 foreach (XmlNode moduleVersion in instrumentNodeChild.ChildNodes)
                                 {
                                     XmlElement module = moduleVersion["Module"];
@@ -1577,7 +1577,7 @@ namespace Talrelor.Deployment.SetupHelper
 
                                             if (versionClient.CompareTo(assemblyVersionClient) != 0)
                                             {
-                                                Logger.WriteToAllLogsEx(string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Config_Components_Ex"), string.Format("{0}: {1}", format, clientAssemblyFullName), componentsXml));
+                                                Logger.WriteToAllLogsEx(string.Format(Program.ResourceManager.GetString("ICI_Error_Incorrect_Config_Components_Ex"), string.Format("{0}: {1}", instrumentName, clientAssemblyFullName), componentsXml));
                                             }
                                         }
                                     }
@@ -1870,7 +1870,7 @@ namespace Talrelor.Deployment.SetupHelper
                         {
                             foreach (XmlNode instrumentNodeChild in instrumentNode.ChildNodes)
                             {
-                                string format = instrumentNodeChild.Name;
+                                string instrumentName = instrumentNodeChild.Name;
                                 foreach (XmlNode moduleVersion in instrumentNodeChild.ChildNodes)
                                 {
                                     XmlElement module = moduleVersion["Module"];
@@ -1887,12 +1887,12 @@ namespace Talrelor.Deployment.SetupHelper
                                                 Version assemblyVersionClient = new Version(assemblyList[clientAssemblyFullName].ToString());
                                                 if (versionClient.CompareTo(assemblyVersionClient) != 0)
                                                 {
-                                                    incorrectModules.Add(format);
+                                                    incorrectModules.Add(instrumentName);
                                                 }
                                             }
                                             else
                                             {
-                                                unusedModules.Add(format);
+                                                unusedModules.Add(instrumentName);
                                                 break;
                                             }
                                         }
