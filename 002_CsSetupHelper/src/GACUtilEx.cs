@@ -997,7 +997,7 @@ namespace Talrelor.Deployment.SetupHelper
             }
         }
 
-        #region ACQUITY SILENT UNINSTALLERS LOGIC - FINAL OBJECT NAMES AS OF NOW
+        #region Assembly cache interop
         public enum AssemblyCommitFlags : int
         {
             Default = 0x1,

@@ -363,7 +363,7 @@ namespace AcquityModuleConfig
             }
             
             //Process the fundamental commands
-            int rr = 0;
+            int commandIndex = 0;
             int cReturn = 0;
 
             if (moduleHandler.doPolicy)
@@ -384,13 +384,13 @@ namespace AcquityModuleConfig
             }
             else
             {
-                for (rr = 0; (rr < arrayIndx) && (cReturn == 0); rr++)
+                for (commandIndex = 0; (commandIndex < arrayIndx) && (cReturn == 0); commandIndex++)
                 {
-                    cReturn = moduleHandler.EditModule(insertOrRemoveCmds[rr], versionString);
+                    cReturn = moduleHandler.EditModule(insertOrRemoveCmds[commandIndex], versionString);
                 }
             }
 
-            if ((rr == 0) && !moduleHandler.doPolicy && !updater.Ready() && !bQuiet && versionString == null && !removeVersion)
+            if ((commandIndex == 0) && !moduleHandler.doPolicy && !updater.Ready() && !bQuiet && versionString == null && !removeVersion)
             {
                 // Usage shown when no command was processed
                 Console.WriteLine("AcquityModuleConfig [-d] [-f<xml>|-i<xml>|-r<xml>] [-m<type>] [-t<path>|-tl<path>|-tc<path>] [-vi(version)|-vr] [-pi<xml>|-pr<xml> -n<policyfilepath>]");
