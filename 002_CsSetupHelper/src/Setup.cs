@@ -504,27 +504,25 @@ namespace Talrelor.Deployment.SetupHelper
                 string dirPath;
                 Version instVer;
                 Version appVer;
-                string dir;
 
                 installedICSDir = Utilities.ICSInstalledDir;
                 instVer = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(installedICSDir, @"Bin/AcquityConsole.exe")).ProductVersion);
 
                 dirPath = Path.Combine(Environment.GetEnvironmentVariable("windir"), @"ICSAppStore/1.50");
                 appVer = new Version(FileVersionInfo.GetVersionInfo(Path.Combine(dirPath, "AcquityConsole.exe")).ProductVersion);
-                dir = dirPath;
 
                 if (appVer.Major > 1 && instVer.Major == 1 && instVer.Minor == 50)
                 {
                     string binDir;
 
                     binDir = Path.Combine(installedICSDir, "Bin");
-                    File.Copy(Path.Combine(binDir, "AcquityConsole.exe"), Path.Combine(dir, "AcquityConsole.exe"), true);
-                    File.Copy(Path.Combine(binDir, "AcquityServer.exe"), Path.Combine(dir, "AcquityServer.exe"), true);
+                    File.Copy(Path.Combine(binDir, "AcquityConsole.exe"), Path.Combine(dirPath, "AcquityConsole.exe"), true);
+                    File.Copy(Path.Combine(binDir, "AcquityServer.exe"), Path.Combine(dirPath, "AcquityServer.exe"), true);
                 }
                 else
                 {
-                    File.Delete(Path.Combine(dir, "AcquityConsole.exe"));
-                    File.Delete(Path.Combine(dir, "AcquityServer.exe"));
+                    File.Delete(Path.Combine(dirPath, "AcquityConsole.exe"));
+                    File.Delete(Path.Combine(dirPath, "AcquityServer.exe"));
                 }
 
             }
