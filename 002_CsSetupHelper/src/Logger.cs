@@ -8,13 +8,13 @@ namespace Talrelor.Deployment.SetupHelper
 
     internal class Logger : IDisposable
     {
-        // Streams the writes to the ICS.log and ICSCompanion.log
-        private static FileStream log;
-        private static TextWriter tw;
+        // Streams the writes to the session log
+        private static FileStream sessionLog;
+        private static TextWriter sessionTw;
 
-        // Streams the writes to the ICSCompanion.log
-        private static FileStream log2;
-        private static TextWriter tw2;
+        // Streams the writes to the ICS log
+        private static FileStream icsLog;
+        private static TextWriter icsTw;
 
         private static FileStream errorLog;
         private static TextWriter errorTw;
@@ -35,19 +35,19 @@ namespace Talrelor.Deployment.SetupHelper
 
             if ((TempPath != null) && (WinDir != null))
             {
-                string logFileName = System.IO.Path.Combine(TempPath, Constants.FileIcopLog);
-                string logFileName2 = System.IO.Path.Combine(WinDir, Constants.FileIcsLog);
+                string sessionLogFile = System.IO.Path.Combine(TempPath, Constants.FileIcopLog);
+                string icsLogFile = System.IO.Path.Combine(WinDir, Constants.FileIcsLog);
                 string logErrorFile = System.IO.Path.Combine(System.IO.Path.Combine(System.Environment.GetEnvironmentVariable("WinDir"), "Temp"), Constants.FileIcsErrorLog);
 
                 try
                 {
                     // Create a Log for this session
-                    log = new FileStream(logFileName, FileMode.Append, FileAccess.Write);
-                    tw = new StreamWriter(log);
+                    sessionLog = new FileStream(sessionLogFile, FileMode.Append, FileAccess.Write);
+                    sessionTw = new StreamWriter(sessionLog);
 
                     // Append to an existing ICS Log if any
-                    log2 = new FileStream(logFileName2, FileMode.Append, FileAccess.Write);
-                    tw2 = new StreamWriter(log2);
+                    icsLog = new FileStream(icsLogFile, FileMode.Append, FileAccess.Write);
+                    icsTw = new StreamWriter(icsLog);
 
                     // Create or connect to an InstrumentCompanion Error log.
                     errorLog = new FileStream(logErrorFile, FileMode.Append, FileAccess.Write);
@@ -68,10 +68,10 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                tw.WriteLine(msg);
-                tw.Flush();
-                tw2.WriteLine(msg);
-                tw2.Flush();
+                sessionTw.WriteLine(msg);
+                sessionTw.Flush();
+                icsTw.WriteLine(msg);
+                icsTw.Flush();
             }
             catch (Exception)
             {
@@ -94,10 +94,10 @@ namespace Talrelor.Deployment.SetupHelper
                     msg = FormatMessage(msg);
                 }
 
-                tw.WriteLine(msg);
-                tw.Flush();
-                tw2.WriteLine(msg);
-                tw2.Flush();
+                sessionTw.WriteLine(msg);
+                sessionTw.Flush();
+                icsTw.WriteLine(msg);
+                icsTw.Flush();
             }
             catch (Exception)
             {
@@ -125,10 +125,10 @@ namespace Talrelor.Deployment.SetupHelper
                     msg = string.Format(Constants.StrAst, msg);
                 }
 
-                tw.WriteLine(msg);
-                tw.Flush();
-                tw2.WriteLine(msg);
-                tw2.Flush();
+                sessionTw.WriteLine(msg);
+                sessionTw.Flush();
+                icsTw.WriteLine(msg);
+                icsTw.Flush();
             }
             catch (Exception)
             {
@@ -142,10 +142,10 @@ namespace Talrelor.Deployment.SetupHelper
         {
             try
             {
-                tw.Close();
-                log.Close();
-                tw2.Close();
-                log2.Close();
+                sessionTw.Close();
+                sessionLog.Close();
+                icsTw.Close();
+                icsLog.Close();
                 errorTw.Close();
                 errorLog.Close();
             }
