@@ -295,10 +295,10 @@ namespace Talrelor.Deployment.SetupHelper
                                 if (updatedList.Contains(String.Format("{0}.dll", module)))
                                 {
                                     Version newVersion = new Version(updatedList[String.Format("{0}.dll", module)].ToString());
-                                    XmlNode dItemNode = item.SelectSingleNode("Version");
-                                    if (dItemNode != null)
+                                    XmlNode versionNode = item.SelectSingleNode("Version");
+                                    if (versionNode != null)
                                     {
-                                        dItemNode.InnerText = newVersion.ToString();
+                                        versionNode.InnerText = newVersion.ToString();
                                     }
                                 }
                             }
@@ -774,14 +774,14 @@ namespace Talrelor.Deployment.SetupHelper
                         if (bindingChildren[i].FirstChild != null)
                         {
                             assembly = bindingChildren[i].FirstChild.Attributes["name"].Value;
-                            string culture1 = "";
+                            string culture = "";
 
                             if (bindingChildren[i].FirstChild.Attributes["culture"] != null)
                             {
-                                culture1 = bindingChildren[i].FirstChild.Attributes["culture"].Value;
+                                culture = bindingChildren[i].FirstChild.Attributes["culture"].Value;
                             }
 
-                            if (!assemblyList.ContainsKey(String.Format("{0}.dll", assembly)) && culture1.ToLower() == "en-us" && bindingChildren[i].ParentNode != null)
+                            if (!assemblyList.ContainsKey(String.Format("{0}.dll", assembly)) && culture.ToLower() == "en-us" && bindingChildren[i].ParentNode != null)
                             {
                                 bindingChildren[i].ParentNode.RemoveChild(bindingChildren[i]);
 

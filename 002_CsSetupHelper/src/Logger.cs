@@ -197,16 +197,16 @@ namespace Talrelor.Deployment.SetupHelper
                 {
                     using (FileStream fileStream = new FileStream(System.IO.Path.Combine(destLogFile, destLogPartial), FileMode.Append, FileAccess.Write))
                     {
-                        StreamWriter fm = new StreamWriter(fileStream, System.Text.Encoding.Default);
+                        StreamWriter streamWriter = new StreamWriter(fileStream, System.Text.Encoding.Default);
                         string message = msg;
                         if (format)
                         {
                             message = FormatMessage(msg);
                         }
 
-                        fm.WriteLine(message);
-                        fm.Flush();
-                        fm.Close();
+                        streamWriter.WriteLine(message);
+                        streamWriter.Flush();
+                        streamWriter.Close();
                         fileStream.Close();
                     }
                 }

@@ -477,8 +477,7 @@ namespace AcquityModuleConfig
                             // clear pre-existing conflicting TYPE
                             if (instrumentNode != null)
                             {
-                                XmlNode test = componentRoot.SelectSingleNode("Instruments");
-                                test.RemoveChild(instrumentNode);
+                                instrumentsNode.RemoveChild(instrumentNode);
                             }
 
                             if (debugOutput == true)
